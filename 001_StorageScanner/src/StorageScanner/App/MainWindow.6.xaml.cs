@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices.WindowsRuntime;
+using StorageScanner.Core;
+using Microsoft.UI;
+using Microsoft.UI.Composition;
+using Microsoft.UI.Composition.SystemBackdrops;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml.Media.Animation;
+using Microsoft.UI.Xaml.Media;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Foundation;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Windows.Storage.Search;
+using Windows.System;
+using WinRT.Interop;
+using Windows.UI;
+using Windows.Graphics.Imaging;
+using Windows.Foundation.Metadata;
+using System.Text.Json;
+using Microsoft.Win32;
+using Windows.Foundation.Collections;
+using System.Security.Principal;
+using System.Security.Cryptography;
+using Microsoft.Win32.SafeHandles;
+
+namespace StorageScanner.App;
+
+public sealed partial class MainWindow
+{
+    /// <summary>
+    /// Walks the last scan tree down to the folder at profilePath, matching each path component
+    /// case-insensitively against folder children only. Returns null when there is no scan, the
+    /// path lies outside the scanned root, or any component has no matching folder.
+    /// </summary>
+    StorageNode? FindSelectionNode(string profilePath)
+    {
+        StorageNode? scan = _scan?.Root;
+        if (scan is null || !LocalPaths.Contains(scan.Path, profilePath)) return null;
+        var relative = Path.GetRelativePath(scan.Path, profilePath);
+        // A path equal to the root yields "." from GetRelativePath, which would otherwise be split
+        // into a bogus component.
+        if (relative == ".") return scan;
+        foreach (var component in relative.Split('\\', StringSplitOptions.RemoveEmptyEntries))
+        {
+            scan = scan.Children.FirstOrDefault(child =>
+                child.IsFolder && child.Name.Equals(component, StringComparison.OrdinalIgnoreCase))!;
+            if (scan is null) return null;
+        }
+
+        return scan;
+    }
+
+    /// <summary>
+    /// Keeps the dialog open when the button is pressed with an empty tray.
+    /// </summary>
+    void HideTray(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+    {
+        if (_tray.Count == 0)
+            args.Cancel = true;
+    }
+
+    sealed record DriveScan(
+        string Path,
+        ScanResult Result,
+        StorageNode[] Nodes,
+        StorageNode[] Largest,
+        string Coverage,
+        string Details = "");
+}
