@@ -58,6 +58,9 @@ public sealed partial class DiskScanner
             lock (errors) if (errors.Count < 200) errors.Add($"{node.Path}: {reason}");
         }
 
+        // STUB (skeleton): written by the Core issue.
+        bool ScanMetadata(StorageNode node, string itemPath, Microsoft.Win32.SafeHandles.SafeFileHandle? parentHandle = null, Microsoft.Win32.SafeHandles.SafeFileHandle? handle = null) => throw new NotImplementedException();
+
         void Child(StorageNode parent, NativeFiles.FindData data, DirectoryLease? lease = null)
         {
             var node = new StorageNode

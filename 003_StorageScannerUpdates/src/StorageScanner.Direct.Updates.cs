@@ -23,6 +23,7 @@ public sealed class DirectUpdates : IDisposable
         };
         client = new HttpClient(inner)
         {
+            BaseAddress = new Uri("https://downloads.example/scanner/version.json"),
             Timeout = TimeSpan.FromSeconds(10),
         };
     }
@@ -33,7 +34,7 @@ public sealed class DirectUpdates : IDisposable
 
         HttpResponseMessage response;
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        // The request URI is empty, so the client needs a BaseAddress for this call to succeed.
+        // The request URI is empty, so the call goes to the client's BaseAddress, the update endpoint.
         response = await client.GetAsync(string.Empty, HttpCompletionOption.ResponseHeadersRead, linked.Token);
         // The default handler has AutoRedirect off, so a 3xx arrives here and is refused; a
         // caller-supplied handler may have already followed it.

@@ -1,0 +1,2 @@
+// STUB (skeleton): written by the Fast NTFS scan issue.
+return 1;

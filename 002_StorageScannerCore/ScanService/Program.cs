@@ -1,0 +1,2 @@
+// STUB (skeleton): written by the Scan service issue.
+return 1;
