@@ -33,6 +33,13 @@ internal static class NtfsCatalogProtocol
 {
     internal static void Write(Stream stream, NtfsCatalog.Catalog catalog, CancellationToken cancellation) => throw new NotImplementedException();
     internal static NtfsCatalog.Catalog Read(Stream stream, CancellationToken cancellation) => throw new NotImplementedException();
+
+    /// <summary>
+    /// The app's side of one scan request: opens a transfer pipe, sends the request for the drive
+    /// on the control stream (NtfsSessionProtocol.Write), waits for the helper or service to connect
+    /// to the transfer pipe and reads the catalog from it.
+    /// </summary>
+    internal static Task<NtfsCatalog.Catalog> ReceiveAsync(Stream control, char drive, CancellationToken cancellation) => throw new NotImplementedException();
 }
 
 internal static class HelperPipes

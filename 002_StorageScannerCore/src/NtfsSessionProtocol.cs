@@ -26,7 +26,7 @@ internal static class NtfsSessionProtocol
         if (bytes.Length != 21 || BinaryPrimitives.ReadInt32LittleEndian(bytes) != Magic || bytes[4] is < 65 or > 90) return false;
         drive = (char)bytes[4]; transfer = new(bytes[5..]); return transfer != Guid.Empty;
     }
-    static async Task ScanOneAsync(string root, Guid transfer, int parentId, Func<string, CancellationToken, Catalog> read, CancellationTokenSource deadline, Func<string, bool>? fixtureSupports)
+    internal static async Task ScanOneAsync(string root, Guid transfer, int parentId, Func<string, CancellationToken, Catalog> read, CancellationTokenSource deadline, Func<string, bool>? fixtureSupports)
     {
         using NamedPipeClientStream data = new(".", DataPipe(transfer), PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
         // The server is checked against the parent's process id before any catalog data is sent.
