@@ -45,7 +45,36 @@ public sealed partial class StorageMap : Grid
     public int VisibleFlows { get; private set; }
     internal double SunburstRadius { get; private set; }
 
-    public void Show(StorageNode scope, bool sankey, bool refreshPalette = false, DriveUsage? driveUsage = null, bool showHidden = false)
+    public StorageMap()
+    {
+        // A transparent canvas takes pointer input over its empty space too, so leaving the map
+        // and pressing on it reach the hover handlers.
+        _canvas = new Canvas { Background = new SolidColorBrush(Colors.Transparent) };
+        // The card never takes hit tests, so it cannot steal the pointer from the region under it.
+        _hoverLayer = new Canvas { IsHitTestVisible = false };
+        _hoverCard = new Border
+        {
+            Visibility = Visibility.Collapsed,
+            IsHitTestVisible = false,
+            CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(10, 8, 10, 8)
+        };
+        _hoverName = new TextBlock { FontSize = 13, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        _hoverSize = new TextBlock { FontSize = 13, FontWeight = FontWeights.SemiBold };
+        _hoverDiskLabel = new TextBlock { Text = "on disk", FontSize = 12, VerticalAlignment = VerticalAlignment.Bottom };
+        _hoverLocation = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+        _hoverHint = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
+        _hoverSwatch = new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center };
+        _hoverShowTimer = new() { Interval = TimeSpan.FromMilliseconds(HoverDelayMilliseconds) };
+        _hoverHideTimer = new() { Interval = TimeSpan.FromMilliseconds(HoverDelayMilliseconds) };
+        Children.Add(_canvas);
+        InitializeHoverCard();
+        SizeChanged += OnSizeChanged;
+        ActualThemeChanged += OnThemeChanged;
+        PointerExited += OnMapPointerExited;
+    }
+
+    public void Show(StorageNode? scope, bool sankey, bool refreshPalette = false, DriveUsage? driveUsage = null, bool showHidden = false)
     {
         // The palette is only rebuilt for a new scope or on request, so the colors stay stable
         // across redraws of the same scope.
@@ -355,6 +384,165 @@ public sealed partial class StorageMap : Grid
         Canvas.SetLeft(labels, center.X - hole * 0.9);
         Canvas.SetTop(labels, center.Y - labels.DesiredSize.Height / 2);
         _canvas.Children.Add(labels);
+    }
+
+    void RenderSankey(StorageNode scope)
+    {
+        var w = ActualWidth;
+        var h = ActualHeight;
+        // Three bands side by side: the scope, its contents and their contents. Every row keeps a
+        // slot at least as tall as its label, and rows sit 4 px apart.
+        const double margin = 12, barWidth = 14, labelHeight = 20, gap = 4;
+        var usable = h - 2 * margin;
+        var column = (w - 2 * margin) / 3;
+        // Rows per band are limited so at least half the height is left for the bars; a 600 px
+        // control gives 576 / 48 = 12 rows.
+        var rows = Math.Max(2, (int)(usable / (2 * (labelHeight + gap))));
+        // Same fallback as the sunburst's center label: a drive root has no file name.
+        var title = scope.Parent is null ? Path.GetFileName(scope.Path.TrimEnd('\\')) : scope.Name;
+        if (string.IsNullOrEmpty(title)) title = scope.Path.TrimEnd('\\');
+        var root = new BandItem { Title = title, Bytes = scope.AllocatedBytes, Node = scope, Color = FamilyColor(scope) };
+        List<BandItem> first = [root];
+        // The not-mapped share is a row of its own below the scope, filling the band up to
+        // ChartBytes as the unmapped segment fills the circle.
+        if (NotMappedBytes > 0)
+        {
+            first.Add(new BandItem
+            {
+                Title = UnmappedTitle,
+                Bytes = NotMappedBytes,
+                Color = SystemPalette.HighContrast ? SystemPalette.Color("InkBrush") : ColorHelper.FromArgb(255, 136, 155, 170)
+            });
+        }
+
+        var contents = BuildContentsLayer([root], rows);
+        List<BandItem>[] bands = [first, contents, BuildContentsLayer(contents, rows)];
+        // One scale for all bands, so children add up to their parent's bar. A row can cost its
+        // label slot on top of its bar, so the slots of the fullest band come off the height first.
+        var scale = Math.Max(0, usable - bands.Max(b => b.Count) * (labelHeight + gap)) / ChartBytes;
+        for (var i = 0; i < bands.Length; i++)
+        {
+            foreach (var item in bands[i]) item.Height = Math.Max(2, item.Bytes * scale);
+            // Each band is centered vertically, and each bar in the middle of its row's slot.
+            var y = margin + (usable - bands[i].Sum(item => Math.Max(labelHeight, item.Height) + gap) + gap) / 2;
+            foreach (var item in bands[i])
+            {
+                var slot = Math.Max(labelHeight, item.Height);
+                item.X = margin + column * i;
+                item.Y = y + (slot - item.Height) / 2;
+                y += slot + gap;
+            }
+        }
+
+        // Flows go first so bars and labels are drawn over them. A parent's right edge is shared
+        // out among its children from the top, in the order they are listed.
+        foreach (var parent in bands[0].Concat(bands[1]))
+        {
+            var top = parent.Y;
+            foreach (var child in parent.Children)
+            {
+                var flow = new Microsoft.UI.Xaml.Shapes.Path
+                {
+                    Data = FlowBand(parent.X + barWidth, top, child.X, child.Y, child.Height),
+                    Fill = new SolidColorBrush(child.Color),
+                    Opacity = 0.35
+                };
+                _canvas.Children.Add(flow);
+                // Grouped and hidden rows have no node; their flow belongs to the parent folder.
+                _regions.Add((child.Node ?? parent.Node!, flow, flow.Opacity, true));
+                VisibleFlows++;
+                top += child.Height;
+            }
+        }
+
+        Button LabelButton(BandItem item, double x, double y, double width)
+        {
+            var text = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            text.Inlines.Add(new Run { Text = item.Title, Foreground = Ink });
+            text.Inlines.Add(new Run { Text = "  " + Sizes.Format(item.Bytes), Foreground = Muted });
+            var button = new Button
+            {
+                Content = text,
+                Width = Math.Max(1, width),
+                Height = labelHeight,
+                FontSize = 12,
+                Padding = new Thickness(4, 0, 4, 0),
+                BorderThickness = new Thickness(0),
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+                Background = new SolidColorBrush(Colors.Transparent)
+            };
+            Canvas.SetLeft(button, x);
+            Canvas.SetTop(button, y);
+            _canvas.Children.Add(button);
+            return button;
+        }
+
+        for (var i = 0; i < bands.Length; i++)
+        {
+            foreach (var item in bands[i])
+            {
+                var bar = new Rectangle { Width = barWidth, Height = item.Height, Fill = new SolidColorBrush(item.Color) };
+                Canvas.SetLeft(bar, item.X);
+                Canvas.SetTop(bar, item.Y);
+                _canvas.Children.Add(bar);
+                // Labels sit right of the bar, over the flows, up to the next band (or the edge).
+                var labelX = item.X + barWidth + 4;
+                var labelY = item.Y + item.Height / 2 - labelHeight / 2;
+                var labelWidth = (i == bands.Length - 1 ? w - margin : item.X + column) - labelX;
+                if (item.Node is { } node)
+                {
+                    Attach(bar, node);
+                    var button = LabelButton(item, labelX, labelY, labelWidth);
+                    button.Click += (_, _) => NodeInvoked?.Invoke(node);
+                    button.PointerEntered += (_, _) => Hover(node);
+                    button.PointerExited += (_, _) => Hover(null);
+                    AttachHoverCard(button, node);
+                    _labels.Add((node, button));
+                }
+                else if (item.Group is { } group)
+                {
+                    // "Other items (n)" lists its members instead of opening a folder.
+                    bar.Opacity = 0.7;
+                    AutomationProperties.SetName(bar, $"{item.Title}, {Sizes.Format(item.Bytes)} on disk");
+                    bar.PointerReleased += (_, e) =>
+                    {
+                        if (e.GetCurrentPoint(bar).Properties.PointerUpdateKind == PointerUpdateKind.LeftButtonReleased)
+                            GroupInvoked?.Invoke(group);
+                    };
+                    LabelButton(item, labelX, labelY, labelWidth).Click += (_, _) => GroupInvoked?.Invoke(group);
+                }
+                else
+                {
+                    // Hidden rows and the not-mapped share only explain themselves, as in the
+                    // sunburst; they are not targets.
+                    var hidden = item.Title == HiddenTitle;
+                    var explanation = hidden ? HiddenExplanation : UnmappedExplanation;
+                    if (hidden)
+                    {
+                        bar.Fill = Muted;
+                        bar.Opacity = 0.45;
+                    }
+                    else HasUnmappedRegion = true;
+                    AutomationProperties.SetName(bar, $"{item.Title}, {Sizes.Format(item.Bytes)}. {explanation}");
+                    AttachInformationHover(bar, item.Title, item.Bytes, explanation);
+                    Label($"{item.Title}  {Sizes.Format(item.Bytes)}", labelX + 4, labelY + 2, labelWidth - 4, 12, Muted);
+                }
+            }
+        }
+    }
+
+    static PathGeometry FlowBand(double x0, double y0, double x1, double y1, double height)
+    {
+        // Two S-curves with their control points halfway across, joined by straight ends at the
+        // parent's edge and the child's bar.
+        var mid = (x0 + x1) / 2;
+        var figure = new PathFigure { StartPoint = new Point(x0, y0), IsClosed = true, IsFilled = true };
+        figure.Segments.Add(new BezierSegment { Point1 = new Point(mid, y0), Point2 = new Point(mid, y1), Point3 = new Point(x1, y1) });
+        figure.Segments.Add(new LineSegment { Point = new Point(x1, y1 + height) });
+        figure.Segments.Add(new BezierSegment { Point1 = new Point(mid, y1 + height), Point2 = new Point(mid, y0 + height), Point3 = new Point(x0, y0 + height) });
+        var geometry = new PathGeometry();
+        geometry.Figures.Add(figure);
+        return geometry;
     }
 
     static Point Polar(Point c, double r, double angle) => new(c.X + r * Math.Cos(angle), c.Y + r * Math.Sin(angle));
