@@ -58,8 +58,57 @@ public sealed partial class DiskScanner
             lock (errors) if (errors.Count < 200) errors.Add($"{node.Path}: {reason}");
         }
 
-        // STUB (skeleton): written by the Core issue.
-        bool ScanMetadata(StorageNode node, string itemPath, Microsoft.Win32.SafeHandles.SafeFileHandle? parentHandle = null, Microsoft.Win32.SafeHandles.SafeFileHandle? handle = null) => throw new NotImplementedException();
+        // Reads through the open handle when there is one, relative to the parent's handle when no
+        // path is given, and by path otherwise. A file's sizes go up the tree here; a folder's own
+        // size is never added.
+        bool ScanMetadata(StorageNode node, string itemPath, Microsoft.Win32.SafeHandles.SafeFileHandle? parentHandle = null, Microsoft.Win32.SafeHandles.SafeFileHandle? handle = null)
+        {
+            try
+            {
+                NativeFiles.FileMetadata info;
+                long allocated, logical;
+                uint tag;
+                if (handle is not null)
+                {
+                    (info, allocated, logical) = NativeFiles.ReadMetadata(handle, itemPath, node.IsFolder);
+                    tag = NativeFiles.ReadReparseTag(handle.DangerousGetHandle(), info.Attributes);
+                }
+                else if (itemPath.Length == 0 && parentHandle is not null)
+                    (info, allocated, logical, tag) = NativeFiles.ReadRelativeMetadataWithTag(parentHandle, node.Name, node.IsFolder);
+                else
+                {
+                    (info, allocated, logical) = NativeFiles.ReadMetadata(itemPath, node.IsFolder);
+                    tag = (info.Attributes & (uint)FileAttributes.ReparsePoint) != 0 ? NativeFiles.ReadReparseTag(itemPath) : 0;
+                }
+                node.Identity = info.Identity;
+                node.LinkCount = info.Links;
+                node.ModifiedUtc = info.ModifiedUtc;
+                node.Attributes = (FileAttributes)info.Attributes;
+                node.ReparseTag = tag;
+                if (NativeFiles.IsCloudTag(tag))
+                {
+                    node.CloudMetadata = true;
+                    // Cleanup warns about synced content from any folder holding it.
+                    for (var parent = node.Parent; parent is not null && !parent.ContainsCloudMetadata; parent = parent.Parent)
+                        parent.ContainsCloudMetadata = true;
+                }
+                if (node.IsFolder) return true;
+                // Only the first link met of a hard-linked file carries its allocation; the others
+                // keep their logical size.
+                if (info.Links > 1)
+                    lock (links)
+                        if (!links.TryAdd(info.Identity, node)) { node.IsLinkDuplicate = true; allocated = 0; }
+                // The enumerated size is replaced by the fresh one as Adjust adds it to this node too.
+                node.LogicalBytes = 0;
+                Adjust(node, allocated, logical);
+                return true;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception)
+            {
+                Fail(node, e.Message, ScanCoverage.Classify(e));
+                return false;
+            }
+        }
 
         void Child(StorageNode parent, NativeFiles.FindData data, DirectoryLease? lease = null)
         {
