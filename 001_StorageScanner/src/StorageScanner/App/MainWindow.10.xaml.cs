@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
                     // result later replaces.
                     var phase = new Progress<string>(text => ScopeTitle.Text = text);
                     _scan = await ScanNtfsWithFallbackAsync(
-                        () => _ntfsScanner.ScanAsync(path, progress, phase, _cancellation.Token),
+                        () => _fastScanner.ScanAsync(path, Path.Combine(AppContext.BaseDirectory, "ScanHost", "StorageScanner.ScanHost.exe"), phase, _cancellation.Token, progress),
                         reason =>
                         {
                             // The fallback records why the fast read was abandoned, and the
@@ -138,8 +138,8 @@ public sealed partial class MainWindow : Window
                     ? "Band width shows space on disk · Click a folder to explore"
                     : "Rings show nested folders · Click a folder to explore";
                 // A cancelled scan that still produced a tree counts as Cancelled; an incomplete
-                // but uncancelled one counts as Limited.
-                completion = _scan.Cancelled ? ScanCompletion.Cancelled : _scan.Complete ? ScanCompletion.Finished : ScanCompletion.Limited;
+                // but uncancelled one counts as Partial.
+                completion = _scan.Cancelled ? ScanCompletion.Cancelled : _scan.Complete ? ScanCompletion.Completed : ScanCompletion.Partial;
             }
             catch (OperationCanceledException)
             {
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
             DefaultButton = ContentDialogButton.Close
         };
         _activeDialog = dialog;
-        dialog.PrimaryButtonClick += async (_, args) =>
+        dialog.PrimaryButtonClick += async (sender, args) =>
         {
             // The dialog is held open while deactivation is awaited, then released at the end
             // whatever result comes back.

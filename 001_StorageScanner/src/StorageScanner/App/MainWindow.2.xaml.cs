@@ -317,9 +317,9 @@ Esc — Close a dialog or restore the expanded graph
                 // second setup request starts in the meantime.
                 SetControlsEnabled(false);
                 feedback.Text = "Waiting for administrator approval…";
-                // Labels switch to the installed state only after RepairAsync succeeds. A failure
+                // Labels switch to the installed state only after ChangeAsync succeeds. A failure
                 // shows the cleaned error message and leaves the labels unchanged.
-                try { await ScanServiceSetup.RepairAsync(); title.Text = "Local scan service installed"; enable.Content = "Repair service access"; feedback.Text = "Scan service access is ready."; }
+                try { await ScanServiceSetup.ChangeAsync(false); title.Text = "Local scan service installed"; enable.Content = "Repair service access"; feedback.Text = "Scan service access is ready."; }
                 catch (Exception ex) { feedback.Text = ScanServiceSetup.CleanDetail(ex.Message); }
                 finally { SetControlsEnabled(!_busy); remove.Visibility = ScanServiceClient.IsInstalled ? WinUIVisibility.Visible : WinUIVisibility.Collapsed; }
             };
@@ -327,7 +327,7 @@ Esc — Close a dialog or restore the expanded graph
             {
                 SetControlsEnabled(false);
                 feedback.Text = "Waiting for administrator approval…";
-                try { await ScanServiceSetup.RemoveAsync(); title.Text = "Approve MFT scanning once"; enable.Content = "Enable scan service"; remove.Visibility = WinUIVisibility.Collapsed; feedback.Text = "Scan service was removed."; }
+                try { await ScanServiceSetup.ChangeAsync(true); title.Text = "Approve MFT scanning once"; enable.Content = "Enable scan service"; remove.Visibility = WinUIVisibility.Collapsed; feedback.Text = "Scan service was removed."; }
                 catch (Exception ex) { feedback.Text = ScanServiceSetup.CleanDetail(ex.Message); }
                 finally { SetControlsEnabled(!_busy); }
             };

@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
         UpdateCapacity();
     }
 
-    private void RefreshUsageOnActivation(object sender, WindowActivatedEventArgs args)
+    private void RefreshUsageOnActivation(object sender, Microsoft.UI.Xaml.WindowActivatedEventArgs args)
     {
         // Deactivation and busy scans skip the refresh, so the volume list is never rebuilt during
         // a scan.
@@ -209,6 +209,7 @@ public sealed partial class MainWindow : Window
         ShowHiddenBox.RegisterPropertyChangedCallback(ToggleMenuFlyoutItem.IsCheckedProperty, (_, _) => HiddenVisibilityChanged(ShowHiddenBox, new()));
         Root.RequestedTheme = _settings.Theme switch { "Light" => ElementTheme.Light, "Dark" => ElementTheme.Dark, _ => ElementTheme.Default };
         _hwnd = WindowNative.GetWindowHandle(this);
+        _entitlementBroker = new(_hwnd);
 
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(TitleBar);
@@ -273,7 +274,7 @@ public sealed partial class MainWindow : Window
         {
             CoverageText.Text = _entitlement.Details;
             Status.Text = Entitlement.IsDirect ? "Activate your purchase to start scanning." : "License unavailable. Open Settings for details.";
-            if (Entitlement.IsDirect) await ShowActivationAsync();
+            if (Entitlement.IsDirect) await LicenseDialog();
             return;
         }
     }
@@ -403,9 +404,9 @@ public sealed partial class MainWindow : Window
     private async Task<ScanCompletion> ScanPath(string path, bool afterCleanup = false, string? restoreFolderPath = null)
     {
         // Cancellation keeps the partial result through CommitCancellation; any other exception
-        // rolls back and reports Faulted with the error message.
-        try { return await ScanFrom(path, afterCleanup, restoreFolderPath); }
+        // rolls back and reports Failed with the error message.
+        try { return await RunScanAsync(path, afterCleanup, restoreFolderPath); }
         catch (OperationCanceledException) { return CommitCancellation(path); }
-        catch (Exception error) { RollBackOnFailure(path, error.Message); return ScanCompletion.Faulted; }
+        catch (Exception error) { RollBackOnFailure(path, error.Message); return ScanCompletion.Failed; }
     }
 }

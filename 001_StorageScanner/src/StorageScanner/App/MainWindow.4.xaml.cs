@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
     /// missing-drive, missing-file or IO failures. The string passed to the fallback names the scan
     /// for the user.
     /// </summary>
-    private static async Task<ScanResult> ScanNtfsWithFallbackAsync(
+    private async Task<ScanResult> ScanNtfsWithFallbackAsync(
         Func<Task<ScanResult>> scanNtfs,
         Func<string, Task<ScanResult>> scanTraditional,
         CancellationToken cancellation)
@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
         {
             // Runs only for the listed access and IO failures; any other exception, including
             // cancellation, propagates without cleanup or fallback.
-            NtfsScanner.CleanupAfterFailure();
+            _fastScanner.CleanupAfterFailure();
         }
 
         // A cancelled NTFS scan can surface as one of the caught IO exceptions, so cancellation is

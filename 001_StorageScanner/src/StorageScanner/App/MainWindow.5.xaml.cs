@@ -201,28 +201,6 @@ public sealed partial class MainWindow : Window
         visual.StartAnimation("Scale", animation);
     }
 
-    async void ReviewCleanup(object sender, RoutedEventArgs e)
-    {
-        var result = await Message("Review cleanup", $"{_tray.Count} item(s), {Sizes.Format(_tray.Sum(e => e.EstimatedBytes))} estimated. Empty collected items through the Windows Recycle Bin?");
-        if (result != ContentDialogResult.Primary) return;
-        try
-        {
-            var failures = await Task.Run(() => CleanupExecutor.Run(_tray));
-            // The reclaimed bytes are measured on the same tray after the run has finished.
-            var reclaimed = CleanupExecutor.VerifyReclaimed(_tray);
-            CountReclaimed(reclaimed);
-            // Each failure note is keyed by its tray entry; UpdateTray removes a note once its
-            // entry leaves the tray.
-            foreach (var item in failures) _cleanupFailures[item] = "Not emptied; remains collected and is moved to Recently removed for Recycle Bin cleanup.";
-            await Message("Cleanup complete — recoverable from the Recycle Bin", $"Emptied {_tray.Count - failures.Count} item(s). {Sizes.Format(reclaimed)} reclaimed and verified. {failures.Count} item(s) remain collected and moved to Recently removed pending Recycle Bin cleanup for security.");
-        }
-        catch (Exception exception) { await Message("Cleanup did not finish", exception.Message); }
-        // The refresh runs after success and after an exception alike, but not when the dialog is
-        // cancelled.
-        if (_volume is not null) Refresh(_volume);
-        RefreshRecentRemoved();
-    }
-
     void RevealSelected(object sender, RoutedEventArgs e)
     {
         if (_selected is null) return;
@@ -238,27 +216,6 @@ public sealed partial class MainWindow : Window
     }
 
     void OpenRecycleBin(object sender, RoutedEventArgs e) => Process.Start(new ProcessStartInfo("explorer.exe") { Arguments = "shell:RecycleBinFolder", UseShellExecute = true });
-
-    async void ShowSettings(object sender, RoutedEventArgs e)
-    {
-        // Only one settings window exists at a time; a repeated request jumps the existing one to
-        // About and brings it forward.
-        if (_settingsWindow is not null) { _settingsWindow.NavigateTo(SettingsSection.About); _settingsWindow.Activate(); return; }
-        _settingsWindow = new SettingsWindow(this);
-        _settingsPageOpen = true;
-        ClearSelection();
-        _settingsWindow.Closed += OnSettingsClosed;
-        var hwnd = WindowNative.GetWindowHandle(_settingsWindow);
-        var id = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
-        AppWindow.GetFromWindowId(id).SetPresenter(AppWindowPresenterKind.Default);
-        _settingsWindow.Activate();
-        // The size sync is stored on the settings window and takes its first step only after the
-        // window has loaded.
-        var target = _settingsWindow.SizeSync = new WindowSizeSync(this, _settingsWindow);
-        await WaitForLoaded(target);
-        target.Step();
-        ShadeWindow(true);
-    }
 
     async Task<ContentDialogResult> Message(string title, string text)
     {

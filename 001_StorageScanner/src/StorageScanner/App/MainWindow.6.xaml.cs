@@ -66,7 +66,7 @@ public sealed partial class MainWindow
             args.Cancel = true;
     }
 
-    sealed record DriveScan(
+    sealed partial record DriveScan(
         string Path,
         ScanResult Result,
         StorageNode[] Nodes,

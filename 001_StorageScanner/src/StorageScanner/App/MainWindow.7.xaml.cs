@@ -59,18 +59,7 @@ public sealed partial class MainWindow : Window
         var fallbackReason = _settings.FastNtfs && StorageScanner.Core.FastNtfsScanner.Supports(path) && !ScanServiceSetup.IsSupported
             ? "The local scan service requires Windows 10 1607 or later"
             : "Fast NTFS reading did not finish on this PC";
-        var progress = new Progress<ScanProgress>(p =>
-        {
-            // Progress callbacks are posted asynchronously and can arrive after the scan has ended
-            // or been cancelled; once not busy they must not overwrite the final view.
-            if (!_busy) return;
-            // Each report replaces the displayed scope with a partial tree, so the map redraws
-            // live without resetting the user's zoom or pan.
-            _scope = p.Preview;
-            ShowMap(resetView: false);
-            MapReadout.Text = StorageScanner.Core.Sizes.Format(p.AllocatedBytes) + " measured so far";
-            Status.Text = $"{p.Files:N0} files · {p.Folders:N0} folders · {p.Issues:N0} excluded or unreadable · {p.Elapsed.TotalSeconds:0.#} s";
-        });
+        var progress = new Progress<ScanProgress>(p => ShowProgress(p, path));
 
         // Clears fastScan so late phase messages from the abandoned fast attempt stop writing to
         // the status line, then reuses the same progress sink and cancellation token.
@@ -128,59 +117,6 @@ public sealed partial class MainWindow : Window
             var largest = nodes.Where(n => !n.IsFolder).OrderByDescending(n => n.AllocatedBytes).Take(1000).ToArray();
             return (nodes, largest);
         }).ConfigureAwait(true);
-    }
-
-    private void RefreshCleanupDialog(
-        Microsoft.UI.Xaml.Controls.StackPanel entriesPanel, TextBlock batchSummary)
-    {
-        ((Panel)entriesPanel).Children.Clear();
-        foreach (var entry in _tray.Entries)
-        {
-            var row = new Grid();
-            var background = (Brush)Application.Current.Resources["SurfaceBrush"];
-            var border = (Brush)Application.Current.Resources["BorderBrush"];
-            var secondaryText = (Brush)Application.Current.Resources["SecondaryTextBrush"];
-            row.Background = background;
-            row.BorderBrush = border;
-            row.BorderThickness = new Microsoft.UI.Xaml.Thickness(0, 0, 0, 0.5);
-            row.Padding = new Microsoft.UI.Xaml.Thickness(12, 8, 12, 8);
-            row.ColumnDefinitions.Add(
-                new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-            var label = new TextBlock
-            {
-                VerticalAlignment = VerticalAlignment.Center,
-                Inlines =
-                {
-                    new Run{Text = entry.Node.Name},
-                    new Run
-                    {
-                        Text = $" · {Sizes.Format(entry.Node.AllocatedBytes)}\n{CleanupError.Abbreviate(entry.Node.Path)}",
-                        Foreground = secondaryText,
-                        FontSize = 12
-                    }
-                }
-            };
-            Grid.SetColumn(label, 0);
-            row.Children.Add(label);
-            var remove = IconButton("Remove from this cleanup", GlyphClasses.Remove);
-            Grid.SetColumn(remove, 1);
-            row.Children.Add(remove);
-            // The handler captures this entry and this row, so a click removes exactly its own
-            // line without rebuilding the whole list.
-            remove.Click += (_, _) =>
-            {
-                _tray.Remove(entry);
-                ((Panel)entriesPanel).Children.Remove(row);
-                UpdateTray();
-                batchSummary.Text = CleanupBatchSummary();
-                // With an empty tray the primary action is turned off so an empty batch cannot be
-                // confirmed.
-                if (_activeDialog != null) _activeDialog.IsPrimaryButtonEnabled = _tray.Count > 0;
-            };
-            ((Panel)entriesPanel).Children.Add(row);
-        }
     }
 
     private async Task<(bool DeactivateRequested, bool ImportRequested)> ShowSettingsAsync()

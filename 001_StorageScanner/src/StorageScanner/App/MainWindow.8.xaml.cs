@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using StorageScanner.Core;
-using StorageScanner.Cleanup;
 using StorageScanner.Licensing;
 using StorageScanner.Updates;
 using Windows.Storage.Pickers;
@@ -16,7 +15,7 @@ namespace StorageScanner.App;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task<ContentDialogResult> Message(string title, string text)
+    private async Task<ContentDialogResult> ShowMessage(string title, string text)
     {
         // Only one dialog is shown at a time; a second request while one is open returns None at
         // once instead of showing, so callers must treat None as "not shown" as well as "closed".
@@ -163,98 +162,5 @@ public sealed partial class MainWindow : Window
             } finally { dialog.IsPrimaryButtonEnabled = true; dialog.PrimaryButtonText = "Deactivate"; dialog.CloseButtonText = "Cancel"; deferral.Complete(); }
         };
         await dialog.ShowAsync();
-    }
-
-    private async Task ConfigureEveryTimeAsync()
-    {
-        var enable = new Button { Content = "Enable background startup", IsEnabled = false };
-        var remove = new Button { Content = "Remove background startup", IsEnabled = false };
-        var state = new TextBlock();
-        var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
-
-        async Task refreshAsync()
-        {
-            // The three states are queried on every refresh, so the Enable and Remove buttons
-            // always follow the real task state and not the last action.
-            bool enabled = await StartupTaskManager.IsTaskEnabledAsync(), userMode = StartupTaskManager.IsUserSpecificInstall(), running = await StartupTaskManager.IsTaskRunningAsync();
-            state.Text = $"Status: {(enabled ? "Enabled" : "Disabled")}\nInstall type: {(userMode ? "User" : "Computer")}\nRunning now: {(running ? "Yes" : "No")}";
-            enable.IsEnabled = !enabled; remove.IsEnabled = enabled;
-        }
-
-        async Task runAsync(bool uninstall)
-        {
-            // Both buttons are disabled before the await so that a second click cannot start an
-            // overlapping enable or disable.
-            enable.IsEnabled = false; remove.IsEnabled = false;
-            feedback.Text = uninstall ? "Removing the background task…" : "Enabling background startup. Windows may ask you to approve it…";
-            try
-            {
-                var result = await (uninstall ? StartupTaskManager.DisableAsync() : StartupTaskManager.EnableAsync());
-                feedback.Text = result.Message;
-            }
-            catch (Exception exception) { feedback.Text = exception.Message; await Message("Background startup failed", exception.Message); }
-            finally { await refreshAsync(); }
-        }
-
-        enable.Click += async (_, _) => await runAsync(false);
-        remove.Click += async (_, _) => await runAsync(true);
-        await refreshAsync();
-
-        // This replaces everything in Root with the settings section.
-        Root.Children.Clear();
-        Root.Children.Add(Section("Background startup", "Enable the protected Everytime service", new StackPanel
-        {
-            Spacing = 12,
-            Children =
-            {
-                new TextBlock { Text = "Enable the trusted startup task here, then choose whether Windows also opens StorageScanner automatically. The Rust service stays alive after sign-in, reacts to Recycle Bin changes and allowlisted clean-up timestamps, and reports useless locations through an authenticated localhost connection. It does not run as System and never empties the bin.", Foreground = Brush(Muted), TextWrapping = TextWrapping.Wrap },
-                state,
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { enable, remove } },
-                feedback
-            }
-        }));
-    }
-
-    private async void MoveSelectedItems()
-    {
-        if (_busy || _scan == null || Items.SelectedItems.Count == 0) return;
-
-        // The paths are copied before the confirmation dialog, so a change of selection while it
-        // is open does not alter what gets moved.
-        var selectedPaths = Items.SelectedItems.OfType<ItemRow>().Select(row => row.Path).ToArray();
-        var dialog = new ContentDialog
-        {
-            XamlRoot = Root.XamlRoot,
-            RequestedTheme = Root.ActualTheme,
-            Title = "Move these items to the Recycle Bin?",
-            PrimaryButtonText = "Move to Recycle Bin",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            Content = new ScrollViewer
-            {
-                Content = new TextBlock { Text = string.Join(Environment.NewLine, selectedPaths), IsTextSelectionEnabled = true, TextWrapping = TextWrapping.Wrap },
-                MaxHeight = 260
-            }
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-
-        SetBusy(true);
-        Status.Text = "Moving verified items to the Recycle Bin. You can review them manually in Windows Explorer…";
-        try
-        {
-            var results = await RecycleBin.MoveManyAsync(selectedPaths);
-            // The rescan starts at the parent folder of the first selected path only; items in
-            // other folders are not rescanned by this step.
-            var refreshedRoot = Path.GetDirectoryName(selectedPaths[0]);
-            if (!string.IsNullOrWhiteSpace(refreshedRoot)) await ScanPath(refreshedRoot);
-            // Filters and choices are rebuilt only after the rescan has replaced the scan data, so
-            // the list shows the refreshed results.
-            UpdateScanChoices();
-            ApplyFilters();
-            Status.Text = BuildRecycleResultText(results);
-            ClearSelection();
-        }
-        catch (Exception ex) { await Message("Cannot move selected items", ex.Message); Status.Text = "Recycle Bin move stopped."; }
-        finally { SetBusy(false); }
     }
 }

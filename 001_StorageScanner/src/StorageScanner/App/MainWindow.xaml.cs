@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         }
         ClearSearch();
         SetExpanded(false);
-        StorageNode? result = FindFolder(profilePath);
+        StorageNode? result = FindSelectionNode(profilePath);
         // The busy flag is checked again because OpenScope must not run while a scan is in
         // progress.
         if (_busy) return;
@@ -46,15 +46,15 @@ public sealed partial class MainWindow : Window
             if (_driveScans.ContainsKey(DriveKey(root)) && volume is not null)
             {
                 SelectVolume(volume);
-                result = FindFolder(profilePath);
+                result = FindSelectionNode(profilePath);
             }
             else
             {
                 // With fast NTFS scanning on and supported, the whole drive root is scanned, since
                 // that scanner works per volume. Otherwise only the profile folder is scanned.
                 await ScanPath(_settings.FastNtfs && FastNtfsScanner.Supports(root)
-                    ? root : profilePath, quiet: false);
-                result = FindFolder(profilePath);
+                    ? root : profilePath, afterCleanup: false);
+                result = FindSelectionNode(profilePath);
             }
         }
         // The folder can still be missing after a scan, for example when it was unreadable. It can
@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
 
         // The busy flag is cleared first, because ScanPath does not start a scan while busy.
         SetBusy(false);
-        var completion = await ScanPath(rescanPath, quiet: true, expanded: rescanScope);
+        var completion = await ScanPath(rescanPath, afterCleanup: true, restoreFolderPath: rescanScope);
         return completion == ScanCompletion.NotStarted ? ScanCompletion.Failed : completion;
     }
 

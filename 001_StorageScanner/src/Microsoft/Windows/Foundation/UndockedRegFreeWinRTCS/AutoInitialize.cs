@@ -14,7 +14,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
             // The process id goes with the directory, so a child process that inherits these
             // variables can tell they were set for another process.
             Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID",
-                Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Environment.ProcessId.ToString(SystemExt.Globalization.CultureInfo.InvariantCulture));
 
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
