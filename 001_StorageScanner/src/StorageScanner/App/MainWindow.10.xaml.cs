@@ -311,18 +311,20 @@ public sealed partial class MainWindow : Window
         {
             // The dialog is held open while deactivation is awaited, then released at the end
             // whatever result comes back.
+            var deferral = args.GetDeferral();
             args.Cancel = true;
             var result = await _entitlementBroker.DeactivateAsync();
             _entitlement = result;
             UpdateTrialPresentation();
             // Losing the right to scan clears the current results and reopens activation; the call
-            // is not awaited so this handler can finish and let the dialog close.
+            // waits for this dialog to close, since only one dialog can be open at a time.
             if (!_entitlement.CanScan)
             {
                 ResetAfterLicensingChange();
-                _ = LicenseDialog();
+                sender.Closed += (_, _) => _ = LicenseDialog();
             }
             args.Cancel = false;
+            deferral.Complete();
         };
         try
         {
