@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
                     // result later replaces.
                     var phase = new Progress<string>(text => ScopeTitle.Text = text);
                     _scan = await ScanNtfsWithFallbackAsync(
-                        () => _ntfsScanner.ScanAsync(path, progress, phase, _cancellation.Token),
+                        () => _fastScanner.ScanAsync(path, Path.Combine(AppContext.BaseDirectory, "ScanHost", "StorageScanner.ScanHost.exe"), phase, _cancellation.Token, progress),
                         reason =>
                         {
                             // The fallback records why the fast read was abandoned, and the
@@ -138,8 +138,8 @@ public sealed partial class MainWindow : Window
                     ? "Band width shows space on disk · Click a folder to explore"
                     : "Rings show nested folders · Click a folder to explore";
                 // A cancelled scan that still produced a tree counts as Cancelled; an incomplete
-                // but uncancelled one counts as Limited.
-                completion = _scan.Cancelled ? ScanCompletion.Cancelled : _scan.Complete ? ScanCompletion.Finished : ScanCompletion.Limited;
+                // but uncancelled one counts as Partial.
+                completion = _scan.Cancelled ? ScanCompletion.Cancelled : _scan.Complete ? ScanCompletion.Completed : ScanCompletion.Partial;
             }
             catch (OperationCanceledException)
             {
@@ -307,22 +307,24 @@ public sealed partial class MainWindow : Window
             DefaultButton = ContentDialogButton.Close
         };
         _activeDialog = dialog;
-        dialog.PrimaryButtonClick += async (_, args) =>
+        dialog.PrimaryButtonClick += async (sender, args) =>
         {
             // The dialog is held open while deactivation is awaited, then released at the end
             // whatever result comes back.
+            var deferral = args.GetDeferral();
             args.Cancel = true;
             var result = await _entitlementBroker.DeactivateAsync();
             _entitlement = result;
             UpdateTrialPresentation();
             // Losing the right to scan clears the current results and reopens activation; the call
-            // is not awaited so this handler can finish and let the dialog close.
+            // waits for this dialog to close, since only one dialog can be open at a time.
             if (!_entitlement.CanScan)
             {
                 ResetAfterLicensingChange();
-                _ = LicenseDialog();
+                sender.Closed += (_, _) => _ = LicenseDialog();
             }
             args.Cancel = false;
+            deferral.Complete();
         };
         try
         {
