@@ -232,7 +232,8 @@ public sealed class FastNtfsScanner(bool serviceSupported) : IDisposable
     static void Describe(StorageNode node, Record record, ulong volume)
     {
         node.Identity = new(volume, record.Reference);
-        node.Attributes = (FileAttributes)record.Attributes | (record.Folder ? FileAttributes.Directory : 0);
+        // Windows reports a file without attributes as Normal, and the standard reader compares them.
+        node.Attributes = record.Folder ? (FileAttributes)record.Attributes | FileAttributes.Directory : record.Attributes == 0 ? FileAttributes.Normal : (FileAttributes)record.Attributes;
         node.ModifiedUtc = DateTime.FromFileTimeUtc(Math.Clamp(record.Modified, 0, MaxFileTime));
         node.LinkCount = (uint)record.Names.Count;
         node.ReparseTag = record.ReparseTag;
