@@ -174,14 +174,7 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            SetBusy(false);
-            Map.IsHitTestVisible = true;
-            Files.IsEnabled = true;
-            CancelButton.Visibility = ScanProgressBar.Visibility = Visibility.Collapsed;
-            // Disposing and nulling the source means a later cancel request finds nothing to
-            // cancel once the scan has ended.
-            _cancellation?.Dispose();
-            _cancellation = null;
+            RestoreIdleView();
         }
         return completion;
     }

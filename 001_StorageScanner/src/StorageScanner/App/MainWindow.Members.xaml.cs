@@ -89,12 +89,15 @@ public sealed partial class MainWindow : Window
         AnnounceStatus();
     }
 
+    /// <summary>Ends a scan's busy view; also for failures that escape RunScanAsync before its try.</summary>
     private void RestoreIdleView()
     {
         SetBusy(false);
         Map.IsHitTestVisible = true;
         Files.IsEnabled = true;
         CancelButton.Visibility = ScanProgressBar.Visibility = Visibility.Collapsed;
+        // Disposing and nulling the source means a later cancel request finds nothing to
+        // cancel once the scan has ended.
         _cancellation?.Dispose();
         _cancellation = null;
     }
