@@ -1,4 +1,3 @@
-using System.Buffers;
 using System.Diagnostics;
 using static StorageScanner.Core.NtfsCatalog;
 
@@ -14,8 +13,6 @@ public sealed class FastNtfsScanner(bool serviceSupported) : IDisposable
     // Record 5 is the root folder and record 11 is $Extend, the folder of the file system's own
     // metadata files; records below 16 are those files themselves.
     const ulong RootIndex = 5, ExtendIndex = 11, FirstUserIndex = 16;
-    static readonly SearchValues<char> Separators = SearchValues.Create("\\/:\0");
-    static readonly long MaxFileTime = DateTime.MaxValue.ToFileTimeUtc();
     readonly object gate = new();
     NtfsHelperSession? session;
 
@@ -106,7 +103,7 @@ public sealed class FastNtfsScanner(bool serviceSupported) : IDisposable
                     if (record.Folder && excluded.Add(record.Reference)) queue.Enqueue((record.Reference, null, item.Link));
                     continue;
                 }
-                if (name.Length == 0 || name is "." or ".." || name.AsSpan().IndexOfAny(Separators) >= 0)
+                if (name.Length == 0 || name is "." or ".." || name.AsSpan().IndexOfAny(NtfsCoverageRecovery.InvalidNameCharacters) >= 0)
                 {
                     observations.UnsupportedNameEntries++;
                     Mark(parent, ScanRecoveryKind.Metadata, ScanWarningKind.UnsupportedCatalogName);
@@ -234,7 +231,7 @@ public sealed class FastNtfsScanner(bool serviceSupported) : IDisposable
         node.Identity = new(volume, record.Reference);
         // Windows reports a file without attributes as Normal, and the standard reader compares them.
         node.Attributes = record.Folder ? (FileAttributes)record.Attributes | FileAttributes.Directory : record.Attributes == 0 ? FileAttributes.Normal : (FileAttributes)record.Attributes;
-        node.ModifiedUtc = DateTime.FromFileTimeUtc(Math.Clamp(record.Modified, 0, MaxFileTime));
+        node.ModifiedUtc = DateTime.FromFileTimeUtc(Math.Clamp(record.Modified, 0, NativeFiles.MaxFileTime));
         node.LinkCount = (uint)record.Names.Count;
         node.ReparseTag = record.ReparseTag;
         node.CloudMetadata = record.ReparseTag != 0 && NativeFiles.IsCloudTag(record.ReparseTag);

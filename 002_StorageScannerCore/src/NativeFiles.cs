@@ -14,6 +14,8 @@ internal static unsafe class NativeFiles
     // FILE_OPEN_FOR_BACKUP_INTENT and FILE_DIRECTORY_FILE for handle-relative opens.
     internal const uint BackupIntent = 0x4000, DirectoryFile = 0x1;
     private const uint ReparsePointAttribute = 0x400, ShareAll = 7, Synchronize = 0x100000;
+    // NTFS can hold write times past what DateTime holds; both readers clamp them alike.
+    internal static readonly long MaxFileTime = DateTime.MaxValue.ToFileTimeUtc();
 
     /// <summary>WIN32_FIND_DATAW (4-byte packed, as its FILETIMEs are); handle enumeration fills the same three members.</summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
@@ -118,7 +120,7 @@ internal static unsafe class NativeFiles
     {
         if (!GetFileInformationByHandle(handle, out var info)) throw LastError();
         var metadata = new FileMetadata(new(info.VolumeSerialNumber, (ulong)info.FileIndexHigh << 32 | info.FileIndexLow), info.NumberOfLinks,
-            DateTime.FromFileTimeUtc((long)((ulong)info.WriteHigh << 32 | info.WriteLow)), info.Attributes);
+            DateTime.FromFileTimeUtc(Math.Clamp((long)((ulong)info.WriteHigh << 32 | info.WriteLow), 0, MaxFileTime)), info.Attributes);
         if (folder) return (metadata, 0, 0);
         FileStandardInfo standard;
         if (!GetFileInformationByHandleEx(handle, 1, &standard, (uint)sizeof(FileStandardInfo))) throw LastError(); // FileStandardInfo

@@ -249,7 +249,7 @@ internal static class NtfsCoverageRecovery
 		return scan with { Files = files, Folders = folders, Issues = issues, Errors = errors, Cancelled = cancellation.IsCancellationRequested, CompletedUtc = DateTime.UtcNow, Elapsed = scan.Elapsed + watch.Elapsed, Recovery = new(metadataReads, recovered, enumerated, discovered, scan.Root.AllocatedBytes - oldAccounted, watch.Elapsed), Coverage = collector.Finish(scan.Coverage?.Catalog) };
 	}
 
-	private static readonly SearchValues<char> InvalidNameCharacters = SearchValues.Create("\\/:\0");
+	internal static readonly SearchValues<char> InvalidNameCharacters = SearchValues.Create("\\/:\0");
 
 	/// <summary>
 	/// Cloud reparse points are opened like ordinary items. Every other reparse point and

@@ -2,15 +2,12 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-
-[assembly: InternalsVisibleTo("StorageScanner.Tests")]
 
 namespace StorageScanner.Licensing;
 
@@ -21,7 +18,7 @@ public static class License
 }
 
 /// <summary>
-/// The direct release's licence file, as issued by the licence server:
+/// The direct release's license file, as issued by the license server:
 /// {"payload":"&lt;base64 UTF-8 JSON {"keyId":…,"machine":…}&gt;","signature":"&lt;base64 ECDSA P-256 SHA-256, r||s&gt;"}.
 /// The public key is the vendor's, base64 SubjectPublicKeyInfo (DER).
 /// </summary>
@@ -32,7 +29,7 @@ public sealed class LocalLicense(string path, string keyId, string publicKey)
     public bool IsActive() => Accepts(null);
 
     /// <summary>
-    /// Checks the given licence bytes, or the file when null. Any failure denies, and so does a
+    /// Checks the given license bytes, or the file when null. Any failure denies, and so does a
     /// build without a public key (an empty key does not import).
     /// </summary>
     internal bool Accepts(byte[]? issued)
@@ -69,7 +66,7 @@ public sealed class LocalLicense(string path, string keyId, string publicKey)
 public sealed record LicenseResult(bool Activated, string Message);
 
 /// <summary>
-/// Activation and deactivation at the vendor's licence server. Deactivation reports success
+/// Activation and deactivation at the vendor's license server. Deactivation reports success
 /// through Activated as well.
 /// </summary>
 public sealed class LicenseActivation : IDisposable
@@ -104,7 +101,7 @@ public sealed class LicenseActivation : IDisposable
             using HttpResponseMessage response = await client.PostAsJsonAsync("activate", new { key, machine = machineId() }, cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return new(false, await ReasonAsync(response, "The license server did not accept this key.", cancellationToken));
-            // Only a licence that passes the same check as IsActive is stored, so a bad answer
+            // Only a license that passes the same check as IsActive is stored, so a bad answer
             // never replaces the file.
             byte[] issued = await response.Content.ReadAsByteArrayAsync(cancellationToken);
             if (!license.Accepts(issued)) return new(false, InvalidAnswer);

@@ -17,7 +17,7 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
-    /// <summary>Stands in for the licence server: answers every request with one canned response, or fails as if offline.</summary>
+    /// <summary>Stands in for the license server: answers every request with one canned response, or fails as if offline.</summary>
     sealed class LicenseServer(HttpStatusCode status, string? body) : HttpMessageHandler
     {
         public Uri? RequestUri { get; private set; }

@@ -14,7 +14,7 @@ internal sealed class EntitlementBroker(nint window)
         LicenseResult result = await activation.ActivateAsync(key, Entitlement.LocalLicense);
         LastMessage = result.Message;
         if (!result.Activated) return null;
-        // The stored licence must also pass the check that gates scanning.
+        // The stored license must also pass the check that gates scanning.
         Entitlement entitlement = await Entitlement.CheckAsync(window);
         if (entitlement.CanScan) return entitlement;
         LastMessage = entitlement.Details;

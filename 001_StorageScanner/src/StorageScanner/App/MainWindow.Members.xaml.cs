@@ -12,7 +12,7 @@ namespace StorageScanner.App;
 // The window's state and the small members the other MainWindow pieces call.
 public sealed partial class MainWindow : Window
 {
-    // Scanning stays unavailable until Loaded knows the licence.
+    // Scanning stays unavailable until Loaded knows the license.
     private bool _busy = true;
     private readonly AppSettings _settings;
     private readonly nint _hwnd;
