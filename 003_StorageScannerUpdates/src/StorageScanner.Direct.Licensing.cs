@@ -26,13 +26,13 @@ public sealed class LocalLicense(string path, string keyId, string publicKey)
 {
     public string Path => path;
 
-    public bool IsActive() => Accepts(null);
+    public bool IsActive() => Accepts(null, MachineId);
 
     /// <summary>
-    /// Checks the given license bytes, or the file when null. Any failure denies, and so does a
-    /// build without a public key (an empty key does not import).
+    /// Checks the given license bytes, or the file when null, for the given machine. Any failure
+    /// denies, and so does a build without a public key (an empty key does not import).
     /// </summary>
-    internal bool Accepts(byte[]? issued)
+    internal bool Accepts(byte[]? issued, Func<string> machineId)
     {
         try
         {
@@ -45,7 +45,7 @@ public sealed class LocalLicense(string path, string keyId, string publicKey)
             using var claims = JsonDocument.Parse(payload);
             // The machine id is read only for a signed file, so nothing before it needs Windows.
             return claims.RootElement.GetProperty("keyId").GetString() == keyId
-                && claims.RootElement.GetProperty("machine").GetString() == MachineId();
+                && claims.RootElement.GetProperty("machine").GetString() == machineId();
         }
         catch (Exception)
         {
@@ -98,13 +98,14 @@ public sealed class LicenseActivation : IDisposable
     {
         try
         {
-            using HttpResponseMessage response = await client.PostAsJsonAsync("activate", new { key, machine = machineId() }, cancellationToken);
+            string machine = machineId();
+            using HttpResponseMessage response = await client.PostAsJsonAsync("activate", new { key, machine }, cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return new(false, await ReasonAsync(response, "The license server did not accept this key.", cancellationToken));
-            // Only a license that passes the same check as IsActive is stored, so a bad answer
-            // never replaces the file.
+            // Only a license that passes the same check as IsActive, for the machine just sent, is
+            // stored, so a bad answer never replaces the file.
             byte[] issued = await response.Content.ReadAsByteArrayAsync(cancellationToken);
-            if (!license.Accepts(issued)) return new(false, InvalidAnswer);
+            if (!license.Accepts(issued, () => machine)) return new(false, InvalidAnswer);
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(license.Path)!);
             await File.WriteAllBytesAsync(license.Path, issued, cancellationToken);
             return new(true, "This PC is activated. Scanning works offline from now on.");

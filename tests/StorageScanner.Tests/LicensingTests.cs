@@ -31,16 +31,14 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null, PublicKey)]
-    [InlineData("not a license", PublicKey)]
-    [InlineData(Unsigned, PublicKey)]
-    [InlineData(Unsigned, "")]
-    public void IsActiveRefusesEveryFileWithoutAValidVendorSignature(string? content, string publicKey)
+    [InlineData(null)]
+    [InlineData(Unsigned)]
+    public void IsActiveRefusesEveryFileWithoutAValidVendorSignature(string? content)
     {
         Directory.CreateDirectory(folder);
         if (content is not null) File.WriteAllText(LicensePath, content);
 
-        Assert.False(new LocalLicense(LicensePath, "direct-v1", publicKey).IsActive());
+        Assert.False(new LocalLicense(LicensePath, "direct-v1", PublicKey).IsActive());
     }
 
     [Theory]

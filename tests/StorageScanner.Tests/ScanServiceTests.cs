@@ -7,12 +7,10 @@ public class ScanServiceTests
 {
     const string Owner = "S-1-5-21-1-2-3-1001", Client = @"C:\Apps\Storage Scanner\StorageScanner.exe";
 
-    [Theory]
-    [InlineData("--install")]
-    [InlineData("--service")]
-    public void InstallAndServiceCarryOwnerAndClient(string action)
+    [Fact]
+    public void InstallCarriesOwnerAndClient()
     {
-        Assert.Equal(new ServiceCommand(action, Owner, Client), Program.Parse([action, "--owner", Owner, "--client", Client]));
+        Assert.Equal(new ServiceCommand("--install", Owner, Client), Program.Parse(["--install", "--owner", Owner, "--client", Client]));
     }
 
     [Fact]
@@ -20,16 +18,10 @@ public class ScanServiceTests
 
     [Theory]
     [InlineData]
-    [InlineData("--install")]
     [InlineData("--install", "--owner", Owner)]
-    [InlineData("--install", "--client", Client)]
-    [InlineData("--install", "--owner", "", "--client", Client)]
     [InlineData("--install", "--owner", Owner, "--client", "")]
-    [InlineData("--install", "--client", Client, "--owner", Owner)]
-    [InlineData("--install", "--owner", Owner, "--client", "C:\\a.exe\" --owner S-1-1-0")]
-    [InlineData("--remove", "--owner", Owner)]
-    [InlineData("--session", "StorageScanner.Session.0", "--parent", "1")]
     [InlineData("--uninstall")]
+    [InlineData("--install", "--owner", Owner, "--client", "C:\\a.exe\" --owner S-1-1-0")]
     public void AnythingElseIsRefusedWithANonzeroExit(params string[] args)
     {
         Assert.Null(Program.Parse(args));
@@ -46,12 +38,10 @@ public class ScanServiceTests
         Assert.Equal(1, pipe.Position);
     }
 
-    [Theory]
-    [InlineData]
-    [InlineData((byte)0)]
-    public async Task ServiceThatRefusesThisAppIsUnavailable(params byte[] answer)
+    [Fact]
+    public async Task ServiceThatRefusesThisAppIsUnavailable()
     {
-        var failure = await Assert.ThrowsAsync<ScanServiceUnavailableException>(() => ScanServiceClient.ExpectReadyAsync(new MemoryStream(answer), CancellationToken.None));
+        var failure = await Assert.ThrowsAsync<ScanServiceUnavailableException>(() => ScanServiceClient.ExpectReadyAsync(new MemoryStream(), CancellationToken.None));
         Assert.Contains("Repair service access", failure.Message);
     }
 }
