@@ -32,10 +32,9 @@ public sealed class DirectUpdates : IDisposable
     {
         if (installed == null) throw new ArgumentNullException(nameof(installed));
 
-        HttpResponseMessage response;
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The request URI is empty, so the call goes to the client's BaseAddress, the update endpoint.
-        response = await client.GetAsync(string.Empty, HttpCompletionOption.ResponseHeadersRead, linked.Token);
+        using HttpResponseMessage response = await client.GetAsync(string.Empty, HttpCompletionOption.ResponseHeadersRead, linked.Token);
         // The default handler has AutoRedirect off, so a 3xx arrives here and is refused; a
         // caller-supplied handler may have already followed it.
         if (response.StatusCode is System.Net.HttpStatusCode.Moved or System.Net.HttpStatusCode.Redirect or System.Net.HttpStatusCode.RedirectKeepVerb or System.Net.HttpStatusCode.RedirectMethod or System.Net.HttpStatusCode.TemporaryRedirect or System.Net.HttpStatusCode.PermanentRedirect)

@@ -99,11 +99,11 @@ public sealed class FileRow : INotifyPropertyChanged
 
     /// <summary>
     /// A root node has no Parent and its Path ends in a backslash; trimming it lets GetFileName
-    /// return the last folder name rather than an empty string.
+    /// return the last folder name, and a drive root such as "C:\" falls back to "C:".
     /// </summary>
     public string Name =>
         Node.Parent is null
-        ? Path.GetFileName(Node.Path.TrimEnd('\\'))
+        ? Path.GetFileName(Node.Path.TrimEnd('\\')) is { Length: > 0 } name ? name : Node.Path.TrimEnd('\\')
         : Node.Name;
 
     /// <summary>

@@ -219,11 +219,11 @@ public sealed partial class MainWindow : Window
 
     async Task<ContentDialogResult> Message(string title, string text)
     {
-        // ContentDialog fails when another modal is already showing; serialize and, after
-        // our own dialogs, allow WASDK's asynchronous close path to finish before opening.
+        // ContentDialog fails when another modal is already showing; wait until the open dialog
+        // has closed and, after our own dialogs, allow WASDK's asynchronous close path to finish.
         while (_activeDialog is not null)
         {
-            await _activeDialog.ShowAsync();
+            await Task.Delay(50);
             if (_activeDialog is null) await Task.Yield();
         }
         return await ShowMessage(title, text);

@@ -147,6 +147,7 @@ public sealed partial class MainWindow
             {
                 // Any failure, including in the refresh or reporting, lands here. The tray is only
                 // changed by the calls above.
+                Status.Text = "Cleanup could not finish: " + ex.Message;
                 await Message("Cleanup could not finish", ex.Message + "\nItems remain in the tray for review.");
             }
         }
