@@ -98,13 +98,10 @@ public sealed class FileRow : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// A root node has no Parent and its Path ends in a backslash; trimming it lets GetFileName
-    /// return the last folder name, and a drive root such as "C:\" falls back to "C:".
+    /// A root node has no Parent and its Path ends in a backslash; it is named as MainWindow names
+    /// it: the last folder name, or "C:" for the drive root "C:\".
     /// </summary>
-    public string Name =>
-        Node.Parent is null
-        ? Path.GetFileName(Node.Path.TrimEnd('\\')) is { Length: > 0 } name ? name : Node.Path.TrimEnd('\\')
-        : Node.Name;
+    public string Name => MainWindow.NodeName(Node);
 
     /// <summary>
     /// Only one status tag is shown, in this order of priority. A blocked row shows only

@@ -355,7 +355,7 @@ public sealed partial class MainWindow : Window
     /// A root node falls back to its path without the trailing separator when it has no file name.
     /// For example, "C:\" becomes "C:".
     /// </summary>
-    private static string NodeName(StorageNode node) => node.Parent is null
+    internal static string NodeName(StorageNode node) => node.Parent is null
         ? Path.GetFileName(node.Path.TrimEnd('\\')) is { Length: > 0 } name ? name : node.Path.TrimEnd('\\')
         : node.Name;
     /// <summary>

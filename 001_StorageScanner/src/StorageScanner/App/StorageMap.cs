@@ -399,9 +399,7 @@ public sealed partial class StorageMap : Grid
         // control gives 576 / 48 = 12 rows.
         var rows = Math.Max(2, (int)(usable / (2 * (labelHeight + gap))));
         // Same fallback as the sunburst's center label: a drive root has no file name.
-        var title = scope.Parent is null ? Path.GetFileName(scope.Path.TrimEnd('\\')) : scope.Name;
-        if (string.IsNullOrEmpty(title)) title = scope.Path.TrimEnd('\\');
-        var root = new BandItem { Title = title, Bytes = scope.AllocatedBytes, Node = scope, Color = FamilyColor(scope) };
+        var root = new BandItem { Title = MainWindow.NodeName(scope), Bytes = scope.AllocatedBytes, Node = scope, Color = FamilyColor(scope) };
         List<BandItem> first = [root];
         // The not-mapped share is a row of its own below the scope, filling the band up to
         // ChartBytes as the unmapped segment fills the circle.
