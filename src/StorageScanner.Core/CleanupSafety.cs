@@ -23,14 +23,14 @@ public static class CleanupPolicy
 
     public static string? BlockReason(StorageNode node)
     {
-        var p = node.Path;
+        var path = node.Path;
         // Exact root and descendants. Parent scans that include
         // managed roots remain browsable but these roots are never recyclable.
-        if (ManagedRoots.Any(root => LocalPaths.Contains(root, p) ||
-            (node.IsFolder && LocalPaths.Contains(p, root))))
+        if (ManagedRoots.Any(root => LocalPaths.Contains(root, path) ||
+            (node.IsFolder && LocalPaths.Contains(path, root))))
             return "Windows and application-managed folders cannot be collected. Use Windows Settings or the app's uninstaller.";
 
-        if ((node.Attributes & FileAttributes.System) != 0 || IsReserved(p))
+        if ((node.Attributes & FileAttributes.System) != 0 || IsReserved(path))
             return "System, recovery and Recycle Bin items cannot be collected.";
 
         // For C:\ both sides trim to "C:", which marks the drive root itself.
@@ -110,12 +110,12 @@ public static class CleanupPolicy
             // at their parent folder.
             var target = node.IsFolder && !node.IsFileSystemLink ? node.Path : Path.GetDirectoryName(node.Path);
             LocalPaths.Validate(target);
-            var (file, allocated, logical) = NativeFiles.ReadMetadata(node.Path, node.IsFolder);
-            // 0x400 is the reparse-point attribute; the tag is read only when that bit is set,
-            // otherwise it counts as 0.
-            var reparseTag = (file.Attributes & 0x400) != 0
+            var (info, allocated, logical) = NativeFiles.ReadMetadata(node.Path, node.IsFolder);
+            // The tag is read only when the reparse-point attribute is set, otherwise it counts
+            // as 0.
+            var reparseTag = (info.Attributes & (uint)FileAttributes.ReparsePoint) != 0
                 ? NativeFiles.ReadReparseTag(node.Path) : 0;
-            if (file.Identity != node.Identity || file.ModifiedUtc != node.ModifiedUtc || file.Links != node.LinkCount)
+            if (info.Identity != node.Identity || info.ModifiedUtc != node.ModifiedUtc || info.Links != node.LinkCount)
                 return "This item changed since the scan. Scan again before collecting it.";
             if (reparseTag != node.ReparseTag)
                 return "This item's link or cloud status changed. Scan again.";
@@ -130,7 +130,7 @@ public static class CleanupPolicy
             {
                 Name = node.Path,
                 IsFolder = node.IsFolder,
-                Attributes = (FileAttributes)file.Attributes,
+                Attributes = (FileAttributes)info.Attributes,
                 ReparseTag = reparseTag
             });
         }
@@ -156,7 +156,7 @@ public static class CleanupPolicy
         // rescan.
         if (changed is not null || !node.IsFolder || node.IsFileSystemLink) return changed;
 
-        var fresh = await new DiskScanner().ScanAsync(node.Path, null, default, null, null);
+        var fresh = await new DiskScanner().ScanAsync(node.Path);
         if (!fresh.Complete) return "Folder coverage changed or an item is unreadable. Scan again.";
         // Keys use ordinal comparison so names that differ only by case still count as different
         // entries.

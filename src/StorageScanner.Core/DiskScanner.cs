@@ -110,14 +110,14 @@ public sealed partial class DiskScanner
             }
         }
 
-        void Child(StorageNode parent, NativeFiles.FindData data, DirectoryLease? lease = null)
+        void AddChild(StorageNode parent, NativeFiles.FindData data, DirectoryLease? lease = null)
         {
             var node = new StorageNode
             {
                 Name = data.Name,
                 Parent = parent,
                 IsFolder = (data.Attributes & (uint)FileAttributes.Directory) != 0,
-                LogicalBytes = (long)data.Size,
+                LogicalBytes = data.Size,
                 Attributes = (FileAttributes)data.Attributes
             };
             // Children lists are shared between workers and the progress preview, so every access
@@ -162,14 +162,14 @@ public sealed partial class DiskScanner
             // folder still being enumerated may push more work.
             while (!cancellation.IsCancellationRequested && Interlocked.Read(ref outstanding) > 0)
             {
-                if (!pending.TryPop(out var task))
+                if (!pending.TryPop(out var work))
                 {
                     // An empty stack while work is outstanding means another worker is mid-folder,
                     // so this one waits briefly instead of exiting.
                     Thread.Sleep(1);
                     continue;
                 }
-                StorageNode parent = task.Node;
+                StorageNode parent = work.Node;
                 try
                 {
                     string directory = parent.Path;
@@ -178,7 +178,7 @@ public sealed partial class DiskScanner
                         DirectoryLease? lease = null;
                         try
                         {
-                            var handle = task.Lease is null ? NativeDirectory.OpenRoot(directory) : NativeDirectory.OpenRelative(task.Lease.Handle, parent.Name, true);
+                            var handle = work.Lease is null ? NativeDirectory.OpenRoot(directory) : NativeDirectory.OpenRelative(work.Lease.Handle, parent.Name, true);
                             lease = new DirectoryLease(handle);
                             // Metadata is read through the open handle; a folder that fails or is
                             // a link is left without children.
@@ -186,7 +186,7 @@ public sealed partial class DiskScanner
                                 continue;
                             if (parent.IsFileSystemLink)
                                 continue;
-                            NativeDirectory.Enumerate(handle, entry => Child(parent, entry, lease), cancellation, diagnostics);
+                            NativeDirectory.Enumerate(handle, entry => AddChild(parent, entry, lease), cancellation, diagnostics);
                             // The handle path is complete here; the outer finally still releases
                             // the inherited lease and decrements outstanding.
                             continue;
@@ -222,7 +222,7 @@ public sealed partial class DiskScanner
                             if (cancellation.IsCancellationRequested) break;
                             // The "." and ".." entries are skipped so a folder never becomes its
                             // own child.
-                            if (data.Name is not ("." or "..")) Child(parent, data);
+                            if (data.Name is not ("." or "..")) AddChild(parent, data);
                         } while (!cancellation.IsCancellationRequested && NextEntry(find, out data, out enumerationError));
                         if (!cancellation.IsCancellationRequested && enumerationError != 18)
                             Fail(parent, new Win32Exception(enumerationError).Message, enumerationError == 5 ? ScanWarningKind.StandardAccessDenied : ScanWarningKind.StandardMetadataFailure);
@@ -231,9 +231,9 @@ public sealed partial class DiskScanner
                 }
                 finally
                 {
-                    // This finally runs for every popped task, including the continue paths, so
+                    // This finally runs for every popped work item, including the continue paths, so
                     // the count cannot stick above zero and stall the workers.
-                    task.Lease?.Release();
+                    work.Lease?.Release();
                     Interlocked.Decrement(ref outstanding);
                 }
             }
@@ -253,7 +253,7 @@ public sealed partial class DiskScanner
         try { Task.WaitAll(workers); }
         finally
         {
-            while (pending.TryPop(out var leased)) leased.Lease?.Release();
+            while (pending.TryPop(out var work)) work.Lease?.Release();
         }
         if (cancellation.IsCancellationRequested)
         {
@@ -271,8 +271,8 @@ public sealed partial class DiskScanner
         }
         // An unknown size anywhere makes every ancestor's total unknown too; the walk stops at an
         // ancestor already marked.
-        foreach (var covered in root.Descendants().Where(n => !n.AllocationKnown).ToArray())
-            for (var parent = covered.Parent; parent is not null && parent.AllocationKnown; parent = parent.Parent)
+        foreach (var unknown in root.Descendants().Where(n => !n.AllocationKnown).ToArray())
+            for (var parent = unknown.Parent; parent is not null && parent.AllocationKnown; parent = parent.Parent)
                 parent.AllocationKnown = false;
         return new(root, files, folders, issues, cancellation.IsCancellationRequested, DateTime.UtcNow, watch.Elapsed, errors) { Coverage = ScanCoverage.Capture(root) };
     }

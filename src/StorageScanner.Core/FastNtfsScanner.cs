@@ -9,7 +9,6 @@ namespace StorageScanner.Core;
 /// </summary>
 public sealed class FastNtfsScanner(bool serviceSupported) : IDisposable
 {
-    const ulong IndexMask = 0x0000FFFFFFFFFFFF;
     // Record 5 is the root folder and record 11 is $Extend, the folder of the file system's own
     // metadata files; records below 16 are those files themselves.
     const ulong RootIndex = 5, ExtendIndex = 11, FirstUserIndex = 16;

@@ -32,8 +32,8 @@ public static class LocalPaths
             throw new ArgumentException("Choose a local drive or folder. Network and device paths are not supported.");
         var drive = new DriveInfo(Path.GetPathRoot(value)!);
         if (!drive.IsReady || drive.DriveType is not (DriveType.Fixed or DriveType.Removable)) throw new IOException("This local drive is not available.");
-        for (string? path2 = value; path2 is not null; path2 = Path.GetDirectoryName(path2))
-            if ((File.GetAttributes(path2) & FileAttributes.ReparsePoint) is not 0 && !NativeFiles.IsCloudTag(NativeFiles.ReadReparseTag(path2)))
+        for (string? component = value; component is not null; component = Path.GetDirectoryName(component))
+            if ((File.GetAttributes(component) & FileAttributes.ReparsePoint) is not 0 && !NativeFiles.IsCloudTag(NativeFiles.ReadReparseTag(component)))
                 throw new IOException("Choose a folder outside filesystem-link targets.");
         if (!Directory.Exists(value)) throw new DirectoryNotFoundException("The selected folder no longer exists.");
         return value;

@@ -13,7 +13,7 @@ internal static unsafe class NativeFiles
     internal const uint ReadAttributes = 0x80, ListDirectory = 0x1;
     // FILE_OPEN_FOR_BACKUP_INTENT and FILE_DIRECTORY_FILE for handle-relative opens.
     internal const uint BackupIntent = 0x4000, DirectoryFile = 0x1;
-    private const uint ReparsePointAttribute = 0x400, ShareAll = 7, Synchronize = 0x100000;
+    internal const uint ReparsePointAttribute = 0x400, ShareAll = 7, Synchronize = 0x100000;
     // NTFS can hold write times past what DateTime holds; both readers clamp them alike.
     internal static readonly long MaxFileTime = DateTime.MaxValue.ToFileTimeUtc();
 

@@ -13,6 +13,7 @@ namespace StorageScanner.Core;
 internal sealed class NtfsCatalog
 {
     const uint FileMagic = 0x454C4946; // "FILE"
+    internal const ulong IndexMask = 0x0000FFFFFFFFFFFF;
     const uint GetNtfsVolumeData = 0x00090064, QueryUsnJournal = 0x000900F4, ReadUsnJournal = 0x000900BB;
 
     internal static ushort U16(ReadOnlySpan<byte> data, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(data[offset..]);
@@ -143,7 +144,7 @@ internal sealed class NtfsCatalog
     /// <summary>Reads the whole file table of the volume whose root is given.</summary>
     internal static Catalog Read(string root, CancellationToken cancellation)
     {
-        using var volume = CreateFileW(@"\\.\" + root[..2], 0x80000000, 7, 0, 3, 0, 0);
+        using var volume = CreateFileW(@"\\.\" + root[..2], 0x80000000, NativeFiles.ShareAll, 0, 3, 0, 0);
         if (volume.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
         var data = new byte[96];
         Control(volume, GetNtfsVolumeData, null, data);
@@ -154,7 +155,7 @@ internal sealed class NtfsCatalog
         // The journal position is taken before the read, so every change made while the table is
         // read lies after it.
         var journal = QueryJournal(volume);
-        var mft = ReadMftRuns(volume, I64(data, 64), clusterSize, recordSize, totalClusters, cancellation);
+        var mftRuns = ReadMftRuns(volume, I64(data, 64), clusterSize, recordSize, totalClusters, cancellation);
         var count = checked((int)(I64(data, 56) / recordSize));
         var records = new Record?[count];
         Catalog catalog = new() { VolumeSerial = U64(data, 0) };
@@ -164,7 +165,7 @@ internal sealed class NtfsCatalog
             {
                 cancellation.ThrowIfCancellationRequested();
                 var span = buffer.Span[..(int)Math.Min(chunk, RoundUp(total - start, clusterSize))];
-                ReadMapped(volume, mft, clusterSize, start, span);
+                ReadMapped(volume, mftRuns, clusterSize, start, span);
                 for (var at = 0; at + recordSize <= span.Length && (start + at) / recordSize < count; at += recordSize)
                 {
                     var index = (ulong)((start + at) / recordSize);
@@ -179,7 +180,7 @@ internal sealed class NtfsCatalog
             if (record is null) continue;
             if (record.Base == 0) { catalog.Records.Add(record); continue; }
             // An extension record carries more of its base record's attributes.
-            var index = record.Base & 0x0000FFFFFFFFFFFF;
+            var index = record.Base & IndexMask;
             if (index < (ulong)records.Length && records[index] is { Base: 0 } owner && owner.Reference == record.Base) Merge(owner, record);
             else catalog.OrphanExtensions++;
         }
@@ -212,10 +213,10 @@ internal sealed class NtfsCatalog
         var runs = Runs();
         foreach (var reference in mft.RequiredExtensions ?? [])
         {
-            var offset = (long)(reference & 0x0000FFFFFFFFFFFF) * recordSize;
+            var offset = (long)(reference & IndexMask) * recordSize;
             var aligned = offset / clusterSize * clusterSize;
             ReadMapped(volume, runs, clusterSize, aligned, buffer.Span);
-            if (Parse(buffer.Span.Slice((int)(offset - aligned), recordSize), reference & 0x0000FFFFFFFFFFFF, extents)?.Base != mft.Reference) throw new IOException("Invalid $MFT extension record.");
+            if (Parse(buffer.Span.Slice((int)(offset - aligned), recordSize), reference & IndexMask, extents)?.Base != mft.Reference) throw new IOException("Invalid $MFT extension record.");
             runs = Runs();
         }
         return runs;

@@ -55,9 +55,9 @@ internal static class NtfsCatalogProtocol
             if (i % 4096 == 0) cancellation.ThrowIfCancellationRequested();
             var reference = reader.ReadUInt64(); var flags = reader.ReadByte();
             Record record = new() { Reference = reference, Folder = (flags & 1) != 0, MetadataIncomplete = (flags & 2) != 0, Attributes = reader.ReadUInt32(), Modified = reader.ReadInt64(), Logical = reader.ReadInt64(), Allocated = reader.ReadInt64(), ReparseTag = reader.ReadUInt32() };
-            var names = reader.ReadUInt16();
-            if (names > MaxNames) throw new IOException("Invalid catalog record.");
-            for (var n = 0; n < names; n++)
+            var nameCount = reader.ReadUInt16();
+            if (nameCount > MaxNames) throw new IOException("Invalid catalog record.");
+            for (var n = 0; n < nameCount; n++)
             {
                 var parent = reader.ReadUInt64();
                 var length = reader.ReadByte() * 2;
@@ -67,12 +67,12 @@ internal static class NtfsCatalogProtocol
             }
             catalog.Records.Add(record);
         }
-        var changes = reader.ReadInt32();
-        if (changes < -1) throw new IOException("Invalid catalog change count.");
-        if (changes >= 0) catalog.Changes = [];
-        for (var i = 0; i < changes; i++) catalog.Changes!.Add(new(reader.ReadUInt64(), reader.ReadUInt64()));
-        var invalid = Count(reader);
-        for (var i = 0; i < invalid; i++) catalog.Invalid.Add(reader.ReadUInt64());
+        var changeCount = reader.ReadInt32();
+        if (changeCount < -1) throw new IOException("Invalid catalog change count.");
+        if (changeCount >= 0) catalog.Changes = [];
+        for (var i = 0; i < changeCount; i++) catalog.Changes!.Add(new(reader.ReadUInt64(), reader.ReadUInt64()));
+        var invalidCount = Count(reader);
+        for (var i = 0; i < invalidCount; i++) catalog.Invalid.Add(reader.ReadUInt64());
         if (reader.ReadUInt32() != Magic) throw new IOException("The catalog ended unexpectedly.");
         return catalog;
     }

@@ -119,7 +119,7 @@ internal static class NtfsCoverageRecovery
 				{
 					Name = data.Name,
 					Parent = folder,
-					IsFolder = (data.Attributes & 0x10u) != 0,
+					IsFolder = (data.Attributes & (uint)FileAttributes.Directory) != 0,
 					Attributes = (FileAttributes)data.Attributes,
 					LogicalBytes = data.Size,
 					AllocationKnown = false,
@@ -173,15 +173,15 @@ internal static class NtfsCoverageRecovery
 			}
 		}
 		Task.WaitAll(Enumerable.Range(0, workerCount).Select(_ => Task.Run(Worker)).ToArray());
-		var parents = new Dictionary<FileIdentity, (StorageNode? Node, long Allocation)>();
+		var linkOwners = new Dictionary<FileIdentity, (StorageNode? Node, long Allocation)>();
 		foreach (var node in scan.Root.Descendants())
-			if (!node.IsFolder && node.AllocationKnown && node.LinkCount > 1) parents.TryAdd(node.Identity, (null, 0));
+			if (!node.IsFolder && node.AllocationKnown && node.LinkCount > 1) linkOwners.TryAdd(node.Identity, (null, 0));
 		foreach (var node in scan.Root.Descendants())
-			if (!node.IsFolder && node.AllocationKnown && parents.TryGetValue(node.Identity, out var state))
+			if (!node.IsFolder && node.AllocationKnown && linkOwners.TryGetValue(node.Identity, out var state))
 			{
 				// A size freshly read during recovery wins over the fast-scan value for the same
 				// identity.
-				var allocation = freshLinks.TryGetValue(node.Identity, out var value) ? value : node.AllocatedBytes;
+				var allocation = freshLinks.TryGetValue(node.Identity, out var fresh) ? fresh : node.AllocatedBytes;
 				if (state.Node is not null)
 				{
 					// Without a fresh read, the largest allocation seen among the links is kept.
@@ -200,13 +200,13 @@ internal static class NtfsCoverageRecovery
 						node.AllocatedBytes = 0;
 						node.IsLinkDuplicate = true;
 						state.Node.AllocatedBytes = allocation;
-						parents[node.Identity] = (state.Node, allocation);
+						linkOwners[node.Identity] = (state.Node, allocation);
 						continue;
 					}
 				}
 				node.IsLinkDuplicate = false;
 				node.AllocatedBytes = allocation;
-				parents[node.Identity] = (node, allocation);
+				linkOwners[node.Identity] = (node, allocation);
 			}
 		long files = 0, folders = 0; int issues = 0; var errors = new List<string>();
 		// On cancellation the root is marked unknown, but any existing warning is kept.

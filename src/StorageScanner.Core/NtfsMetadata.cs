@@ -78,7 +78,7 @@ internal static class NtfsMetadata
             foreach (var reference in required) {
                 // The low 48 bits are the record index; the whole reference, including the
                 // sequence number, must match the child exactly.
-                var index = reference & 0x0000FFFFFFFFFFFF;
+                var index = reference & IndexMask;
                 if (index >= (ulong)records.Length || records[index] is not { } child || child.Reference != reference || child.Base != record.Reference) record.MetadataIncomplete = true;
             }
             record.RequiredExtensions = null;

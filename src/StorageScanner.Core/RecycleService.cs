@@ -76,9 +76,9 @@ public sealed class RecycleService
 
             // Verification runs right before each move, so anything changed since the scan fails
             // with a reason rather than being recycled.
-            if (await CleanupPolicy.VerifyTreeAsync(entry.Node) is { } moved)
+            if (await CleanupPolicy.VerifyTreeAsync(entry.Node) is { } changed)
             {
-                results.Add(new RecycleResult(entry, false, moved));
+                results.Add(new RecycleResult(entry, false, changed));
                 continue;
             }
             // Cancellation is checked again because the rescan can take a while.
@@ -206,7 +206,7 @@ internal sealed class RecycleSink(CleanupEntry entry) : IFileOperationProgressSi
         // more are not retried and end up as null.
         if (length >= (uint)buffer.Capacity && length < 32768)
         {
-            buffer = new System.Text.StringBuilder(checked((int)length + 1));
+            buffer = new System.Text.StringBuilder((int)length + 1);
             length = GetLongPathNameW(NativeFiles.Extended(path), buffer, (uint)buffer.Capacity);
         }
         // Zero means failure and a length at or above capacity means truncation; either way there
@@ -315,16 +315,16 @@ internal sealed class RecycleSink(CleanupEntry entry) : IFileOperationProgressSi
     /// <summary>
     /// Rename, move, copy and create are refused, so this sink allows only delete operations.
     /// </summary>
-    public int PreRenameItem(uint f, IShellItem i, string? n) => Abort;
-    public int PostRenameItem(uint f, IShellItem i, string? n, int hr, IShellItem? r) => 0;
-    public int PreMoveItem(uint f, IShellItem i, IShellItem d, string? n) => Abort;
-    public int PostMoveItem(uint f, IShellItem i, IShellItem d, string? n, int hr, IShellItem? r) => 0;
-    public int PreCopyItem(uint f, IShellItem i, IShellItem d, string? n) => Abort;
-    public int PostCopyItem(uint f, IShellItem i, IShellItem d, string? n, int hr, IShellItem? r) => 0;
-    public int PreNewItem(uint f, IShellItem d, string? n) => Abort;
+    public int PreRenameItem(uint flags, IShellItem item, string? name) => Abort;
+    public int PostRenameItem(uint flags, IShellItem item, string? name, int hr, IShellItem? result) => 0;
+    public int PreMoveItem(uint flags, IShellItem item, IShellItem destination, string? name) => Abort;
+    public int PostMoveItem(uint flags, IShellItem item, IShellItem destination, string? name, int hr, IShellItem? result) => 0;
+    public int PreCopyItem(uint flags, IShellItem item, IShellItem destination, string? name) => Abort;
+    public int PostCopyItem(uint flags, IShellItem item, IShellItem destination, string? name, int hr, IShellItem? result) => 0;
+    public int PreNewItem(uint flags, IShellItem destination, string? name) => Abort;
     public int PostNewItem(
-        uint f, IShellItem d, string? n, string? t, uint a, int hr, IShellItem? r) => 0;
-    public int UpdateProgress(uint t, uint c) => 0;
+        uint flags, IShellItem destination, string? name, string? template, uint attributes, int hr, IShellItem? result) => 0;
+    public int UpdateProgress(uint total, uint complete) => 0;
     public int ResetTimer() => 0;
     public int PauseTimer() => 0;
     public int ResumeTimer() => 0;

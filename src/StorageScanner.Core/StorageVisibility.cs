@@ -10,8 +10,8 @@ public static class StorageVisibility
         if (showHidden) return true;
         // An item is hidden if it or any ancestor below the root has the Hidden attribute; the
         // root's own attribute is ignored.
-        for (var descendant = node; descendant is not null && descendant != root; descendant = descendant.Parent)
-            if ((descendant.Attributes & FileAttributes.Hidden) != 0) return false;
+        for (var current = node; current is not null && current != root; current = current.Parent)
+            if ((current.Attributes & FileAttributes.Hidden) != 0) return false;
         return true;
     }
 }

@@ -55,15 +55,15 @@ internal static class Program
     /// </summary>
     static void Install(string owner, string client)
     {
-        string line = $"\"{Environment.ProcessPath}\" --service --owner {owner} --client \"{client}\"";
+        string commandLine = $"\"{Environment.ProcessPath}\" --service --owner {owner} --client \"{client}\"";
         IntPtr manager = Check(OpenSCManagerW(null, null, ManagerCreateService));
         try
         {
-            IntPtr service = CreateServiceW(manager, ScanServiceClient.ServiceName, DisplayName, ServiceAllAccess, OwnProcess, AutoStart, ErrorNormal, line, null, IntPtr.Zero, null, null, null);
+            IntPtr service = CreateServiceW(manager, ScanServiceClient.ServiceName, DisplayName, ServiceAllAccess, OwnProcess, AutoStart, ErrorNormal, commandLine, null, IntPtr.Zero, null, null, null);
             if (service == IntPtr.Zero && Marshal.GetLastWin32Error() == ErrorServiceExists)
             {
                 service = Check(OpenServiceW(manager, ScanServiceClient.ServiceName, ServiceAllAccess));
-                if (!ChangeServiceConfigW(service, OwnProcess, AutoStart, ErrorNormal, line, null, IntPtr.Zero, null, null, null, DisplayName))
+                if (!ChangeServiceConfigW(service, OwnProcess, AutoStart, ErrorNormal, commandLine, null, IntPtr.Zero, null, null, null, DisplayName))
                 {
                     var error = new Win32Exception();
                     CloseServiceHandle(service);
