@@ -62,11 +62,11 @@ internal static class BuildInfo
             // identity; that case falls back to the assembly file version.
             try
             {
-                Windows.ApplicationModel.PackageVersion v = Windows.ApplicationModel.Package.Current.Id.Version;
-                return $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
+                Windows.ApplicationModel.PackageVersion version = Windows.ApplicationModel.Package.Current.Id.Version;
+                return $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
             }
             catch (InvalidOperationException) { }
-            return typeof(BuildInfo).Assembly.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>()?.Version ?? "Unknown";
+            return typeof(BuildInfo).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "Unknown";
         }
     }
 }

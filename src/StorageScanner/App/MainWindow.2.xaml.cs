@@ -52,7 +52,7 @@ namespace StorageScanner.App
             Grid.SetColumn(stack, 1); grid.Children.Add(stack);
             var button = new Button { Style = (Style)ThemeResources["Nav"], Content = grid, Tag = volume, IsEnabled = !_busy, Padding = new(10, 11, 10, 11) };
             AutomationProperties.SetName(button, $"{volume.DisplayName}, {(volume.Type == DriveType.Removable ? "removable drive" : "fixed drive")}, {volume.Free.Format()} available");
-            AutomationProperties.SetName(stack.Children.OfType<ProgressBar>().Single(), "Used space on " + volume.DisplayName);
+            AutomationProperties.SetName(bar, "Used space on " + volume.DisplayName);
             ToolTipService.SetToolTip(button, $"{volume.DisplayName} · {volume.Format}\n{volume.Used.Format()} used of {volume.Capacity.Format()}");
             RefreshDriveCard(button);
             return button;
@@ -219,17 +219,17 @@ namespace StorageScanner.App
             {
                 // Only nonzero counters are listed. The heading is skipped entirely when every
                 // counter is zero.
-                var observations = new[]
+                var observations = new (string Label, long Count)[]
                 {
                     ("Incomplete metadata", catalog.IncompleteMetadataEntries), ("Files changed", catalog.ChangedFileEntries),
                     ("Folders changed", catalog.ChangedFolderEntries), ("Unavailable parents", catalog.UnavailableParentEntries),
                     ("Unsupported names", catalog.UnsupportedNameEntries), ("Entries behind filesystem links", catalog.ExcludedLinkEntries),
                     ("Unsupported reparse entries", catalog.UnsupportedReparseEntries), ("Invalid records", catalog.InvalidRecords),
                     ("Missing extension records", catalog.OrphanExtensions), ("Unlocated folder boundaries", catalog.UnlocatedBoundaryRequests)
-                }.Where(item => item.Item2 > 0).ToArray();
+                }.Where(item => item.Count > 0).ToArray();
                 if (observations.Length > 0)
                     result += "\n\nInitial file-table observations (before the standard check)\n" +
-                        string.Join("\n", observations.Select(item => $"{item.Item1}: {item.Item2:N0}."));
+                        string.Join("\n", observations.Select(item => $"{item.Label}: {item.Count:N0}."));
             }
             return result;
         }

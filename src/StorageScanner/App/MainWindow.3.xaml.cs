@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using StorageScanner.Core;
 using StorageScanner.Licensing;
 using StorageScanner.Updates;
-using StorageScanner.App;
 using WinRT.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
@@ -349,7 +348,7 @@ public sealed partial class MainWindow : Window
         // cleared.
         _listRequest++;
         SetExpanded(false);
-        Map.Show(null, _sankey, false, default, false);
+        Map.Show(null, _sankey, false, null, false);
         SelectNode(null);
         Search.Text = "";
         _rowSurfaces.Clear();

@@ -61,14 +61,12 @@ public sealed partial class MainWindow : Window
             : Visibility.Collapsed;
         WelcomeScanButton.IsEnabled = FolderButton.IsEnabled = WelcomeFolderButton.IsEnabled = !busy && _entitlement.CanScan;
         foreach (var button in _driveButtons) button.IsEnabled = !busy;
-        {
-            LargestButton.IsEnabled = DownloadsButton.IsEnabled = OlderButton.IsEnabled =
-            ShowHiddenBox.IsEnabled = FileViewButton.IsEnabled = !busy;
-            MyFilesButton.IsEnabled = !busy && _entitlement.CanScan;
-            ReviewButton.IsEnabled = !busy && _entitlement.CanScan && _tray.Count > 0;
-            UpdateCollectionActions();
-            RefreshRows();
-        }
+        LargestButton.IsEnabled = DownloadsButton.IsEnabled = OlderButton.IsEnabled =
+        ShowHiddenBox.IsEnabled = FileViewButton.IsEnabled = !busy;
+        MyFilesButton.IsEnabled = !busy && _entitlement.CanScan;
+        ReviewButton.IsEnabled = !busy && _entitlement.CanScan && _tray.Count > 0;
+        UpdateCollectionActions();
+        RefreshRows();
     }
 
     private void CancelScan(object sender, RoutedEventArgs e) => _cancellation?.Cancel();
@@ -108,11 +106,11 @@ public sealed partial class MainWindow : Window
             ? "No items could be read in this folder." : "This folder is empty.");
         ListHeading.Text = NodeName(scope);
         Breadcrumbs.Children.Clear();
-        var path = new Stack<StorageNode>();
+        var ancestors = new Stack<StorageNode>();
         // The stack reverses the parent chain so breadcrumbs are added root first and end with the
         // current scope.
-        for (StorageNode? node = scope; node is not null; node = node.Parent) path.Push(node);
-        foreach (var node in path)
+        for (StorageNode? node = scope; node is not null; node = node.Parent) ancestors.Push(node);
+        foreach (var node in ancestors)
         {
             if (Breadcrumbs.Children.Count > 0)
                 Breadcrumbs.Children.Add(new TextBlock { Text = "\\", FontSize = 12, Foreground = Brush("MutedBrush"), VerticalAlignment = VerticalAlignment.Center });

@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using Windows.UI.Core;
-using UIColor = global::Windows.UI.Color;
 using VirtualKey = global::Windows.System.VirtualKey;
 using WinRT.Interop;
 
@@ -23,7 +22,7 @@ public sealed partial class MainWindow : Window
 {
     void AdaptLayout()
     {
-        // Early First-Run / Idle events can fire before the XAML tree is wired up.
+        // Window and size events can fire before the XAML tree is wired up.
         // Bail here so those early events are harmless.
         if (Root is null) return;
         AdaptScopeOverview();
@@ -43,7 +42,6 @@ public sealed partial class MainWindow : Window
         var narrow = Root.ActualWidth < 1100;
         RailColumn.Width = new GridLength(narrow ? 174 : 194);
         ListColumn.Width = new GridLength(BrowserWidth);
-        Workspace.Padding = new Thickness(narrow ? 16 : 24, 16, narrow ? 16 : 24, 12);
         var compactHeight = Root.ActualHeight < 700;
         MapToolbar.Margin = new Thickness(0, 0, 0, compactHeight ? 6 : 12);
         Workspace.Padding = new Thickness(narrow ? 16 : 24, compactHeight ? 8 : 16, narrow ? 16 : 24, 12);
@@ -67,8 +65,8 @@ public sealed partial class MainWindow : Window
         AccountingKey.Orientation = inlineAccounting ? Orientation.Horizontal : Orientation.Vertical;
         AccountingKey.Spacing = inlineAccounting ? 20 : 8;
         AccountingKey.HorizontalAlignment = inlineAccounting ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;
-        // The preview trades spacing/padding for rows on very short windows; normal
-        // sizes keep the original rhythm.
+        // Very short windows trade spacing and padding for rows; normal sizes keep the usual
+        // spacing.
         CapacityPanel.Spacing = compactHeight ? 4 : 8;
         CapacityPanel.Margin = compactHeight ? new Thickness(0, 8, 0, 8) : new Thickness(0, 16, 0, 14);
         MapReadoutGroup.Margin = _scan is not null ? new Thickness(0) : compactHeight ? new Thickness(0, 4, 0, 4) : new Thickness(0, 8, 0, 10);

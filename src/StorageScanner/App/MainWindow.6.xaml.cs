@@ -41,20 +41,20 @@ public sealed partial class MainWindow
     /// </summary>
     StorageNode? FindSelectionNode(string profilePath)
     {
-        StorageNode? scan = _scan?.Root;
-        if (scan is null || !LocalPaths.Contains(scan.Path, profilePath)) return null;
-        var relative = Path.GetRelativePath(scan.Path, profilePath);
+        StorageNode? node = _scan?.Root;
+        if (node is null || !LocalPaths.Contains(node.Path, profilePath)) return null;
+        var relative = Path.GetRelativePath(node.Path, profilePath);
         // A path equal to the root yields "." from GetRelativePath, which would otherwise be split
         // into a bogus component.
-        if (relative == ".") return scan;
+        if (relative == ".") return node;
         foreach (var component in relative.Split('\\', StringSplitOptions.RemoveEmptyEntries))
         {
-            scan = scan.Children.FirstOrDefault(child =>
-                child.IsFolder && child.Name.Equals(component, StringComparison.OrdinalIgnoreCase))!;
-            if (scan is null) return null;
+            node = node.Children.FirstOrDefault(child =>
+                child.IsFolder && child.Name.Equals(component, StringComparison.OrdinalIgnoreCase));
+            if (node is null) return null;
         }
 
-        return scan;
+        return node;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ public sealed partial class MainWindow
             args.Cancel = true;
     }
 
-    sealed partial record DriveScan(
+    sealed record DriveScan(
         string Path,
         ScanResult Result,
         StorageNode[] Nodes,

@@ -14,8 +14,6 @@ namespace StorageScanner.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial record DriveScan;
-
     private static DataTemplate CreateFileRowTemplate() => (DataTemplate)XamlReader.Load("""
         <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
             <Border Tag="{Binding Node, Mode=OneTime}"
@@ -51,12 +49,12 @@ public sealed partial class MainWindow : Window
     private async Task<ScanResult> ScanFolderAsync(string path)
     {
         var fastScan = _settings.FastNtfs &&
-            StorageScanner.Core.FastNtfsScanner.Supports(path) &&
+            FastNtfsScanner.Supports(path) &&
             ScanServiceSetup.IsSupported;
         // Worked out before the fast attempt so that a fast-scan failure which throws nothing
         // specific still leaves a reason to show; only an unsupported service platform gets the
         // platform wording.
-        var fallbackReason = _settings.FastNtfs && StorageScanner.Core.FastNtfsScanner.Supports(path) && !ScanServiceSetup.IsSupported
+        var fallbackReason = _settings.FastNtfs && FastNtfsScanner.Supports(path) && !ScanServiceSetup.IsSupported
             ? "The local scan service requires Windows 10 1607 or later"
             : "Fast NTFS reading did not finish on this PC";
         var progress = new Progress<ScanProgress>(p => ShowProgress(p, path));
@@ -87,14 +85,11 @@ public sealed partial class MainWindow : Window
                        _cancellation.Token, progress));
             }
             catch (OperationCanceledException) { throw; }
-            catch (StorageScanner.Core.ScanServiceUnavailableException)
+            catch (ScanServiceUnavailableException)
             {
                 // This is the only failure that changes the shown reason; host failures and
                 // anything else keep the reason chosen up front.
                 fallbackReason = "The query-only scan service is not running";
-            }
-            catch (ScanHostException)
-            {
             }
             catch
             {
@@ -116,7 +111,7 @@ public sealed partial class MainWindow : Window
             // in the largest list.
             var largest = nodes.Where(n => !n.IsFolder).OrderByDescending(n => n.AllocatedBytes).Take(1000).ToArray();
             return (nodes, largest);
-        }).ConfigureAwait(true);
+        });
     }
 
     private async Task<(bool DeactivateRequested, bool ImportRequested)> ShowSettingsAsync()
@@ -157,8 +152,8 @@ public sealed partial class MainWindow : Window
             // existing result's coverage text is never replaced.
             if (_scan is null && !_busy)
             {
-                CoverageText.Text = fast.IsOn && _scanPath != null && StorageScanner.Core.FastNtfsScanner.Supports(_scanPath)
-                    ? ScanServiceSetup.IsSupported && StorageScanner.Core.ScanServiceClient.IsInstalled
+                CoverageText.Text = fast.IsOn && _scanPath != null && FastNtfsScanner.Supports(_scanPath)
+                    ? ScanServiceSetup.IsSupported && ScanServiceClient.IsInstalled
                         ? "Fast NTFS scan selected · Local scan service enabled."
                         : "Fast NTFS scan selected · Administrator approval is requested once per app session."
                     : "Ready to scan. File data stays on this PC.";

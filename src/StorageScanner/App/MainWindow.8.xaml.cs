@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex) { await Message("Cannot choose this folder", ex.Message); }
     }
 
-    private async Task Activate()
+    private async Task ActivateAsync()
     {
         var dialog = new ContentDialog
         {
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    private async Task Deactivate()
+    private async Task DeactivateAsync()
     {
         var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var dialog = new ContentDialog

@@ -9,7 +9,7 @@ using Windows.Graphics;
 
 namespace StorageScanner.App;
 
-// The window's state and the small members the other MainWindow pieces call.
+// The window's state and the small members the other MainWindow partial files call.
 public sealed partial class MainWindow : Window
 {
     // Scanning stays unavailable until Loaded knows the license.
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
 
     private double Scale => Math.Max(96u, GetDpiForWindow(_hwnd)) / 96d;
 
-    private void ShowProgress(ScanProgress p, string path)
+    private void ShowProgress(ScanProgress progress, string path)
     {
         // Progress callbacks are posted asynchronously and can arrive after the scan has ended
         // or been cancelled; once not busy they must not overwrite the final view. Reports of an
@@ -59,10 +59,10 @@ public sealed partial class MainWindow : Window
         if (!_busy || path != _scanPath) return;
         // Each report replaces the displayed scope with a partial tree, so the map redraws
         // live without resetting the user's zoom or pan.
-        _scope = p.Preview;
+        _scope = progress.Preview;
         ShowMap(refreshPalette: false);
-        MapReadout.Text = StorageScanner.Core.Sizes.Format(p.AllocatedBytes) + " measured so far";
-        Status.Text = $"{p.Files:N0} files · {p.Folders:N0} folders · {p.Issues:N0} excluded or unreadable · {p.Elapsed.TotalSeconds:0.#} s";
+        MapReadout.Text = Sizes.Format(progress.AllocatedBytes) + " measured so far";
+        Status.Text = $"{progress.Files:N0} files · {progress.Folders:N0} folders · {progress.Issues:N0} excluded or unreadable · {progress.Elapsed.TotalSeconds:0.#} s";
     }
 
     /// <summary>

@@ -462,7 +462,7 @@ public sealed partial class MainWindow : Window
                 // Removal is ignored while busy, so the tray does not change during a recycle or a
                 // scan.
                 if (_busy) return;
-                _ = _tray.Remove(entry); UpdateTray();
+                _tray.Remove(entry); UpdateTray();
                 Status.Text = "Item removed from the tray. Nothing was deleted.";
             };
             TrayChips.Children.Add(button);

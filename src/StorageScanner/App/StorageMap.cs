@@ -137,8 +137,8 @@ public sealed partial class StorageMap : Grid
             button.Background = SystemPalette.HighContrast
                 ? Panel
                 : ReferenceEquals(node, focus)
-                ? BrushResource("ActiveBrush", Microsoft.UI.Colors.Transparent)
-                : new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+                ? BrushResource("ActiveBrush", Colors.Transparent)
+                : new SolidColorBrush(Colors.Transparent);
         }
     }
 
@@ -160,8 +160,8 @@ public sealed partial class StorageMap : Grid
     readonly TextBlock _hoverLocation;
     readonly TextBlock _hoverHint;
     readonly Ellipse _hoverSwatch;
-    readonly Microsoft.UI.Xaml.DispatcherTimer _hoverShowTimer;
-    readonly Microsoft.UI.Xaml.DispatcherTimer _hoverHideTimer;
+    readonly DispatcherTimer _hoverShowTimer;
+    readonly DispatcherTimer _hoverHideTimer;
     FrameworkElement? _hoverOwner;
     Point _hoverPosition;
     bool _hoverKeyboard;
@@ -320,11 +320,10 @@ public sealed partial class StorageMap : Grid
             }
         }
 
-        var directBytes = scope.AllocatedBytes;
         // The scope takes only its share of the full circle; the rest of the circle, measured
         // against ChartBytes, is kept for the unmapped segment drawn right after it.
-        var coreSweep = 2 * Math.PI * directBytes / ChartBytes;
-        Draw(scope, 0, -Math.PI / 2, coreSweep);
+        var scopeSweep = 2 * Math.PI * scope.AllocatedBytes / ChartBytes;
+        Draw(scope, 0, -Math.PI / 2, scopeSweep);
 
         // The unmapped segment is only on the innermost ring and starts where the scope's sweep
         // ends, so the two together fill up to the full circle.
@@ -332,7 +331,7 @@ public sealed partial class StorageMap : Grid
         {
             var unmapped = new Microsoft.UI.Xaml.Shapes.Path
             {
-                Data = Arc(center, hole + 1, hole + ring - 1, -Math.PI / 2 + coreSweep, 2 * Math.PI * NotMappedBytes / ChartBytes),
+                Data = Arc(center, hole + 1, hole + ring - 1, -Math.PI / 2 + scopeSweep, 2 * Math.PI * NotMappedBytes / ChartBytes),
                 Fill = new SolidColorBrush(SystemPalette.HighContrast ? SystemPalette.Color("InkBrush") : ColorHelper.FromArgb(255, 136, 155, 170)),
                 Stroke = Panel,
                 StrokeThickness = 1
@@ -588,7 +587,7 @@ public sealed partial class StorageMap : Grid
         _hoverHint.Margin = new Thickness(0, 3, 0, 0);
         stack.Children.Add(_hoverHint);
         _hoverCard.Child = stack;
-        var shadow = new Microsoft.UI.Xaml.Media.ThemeShadow();
+        var shadow = new ThemeShadow();
         shadow.Receivers.Add(_canvas);
         _hoverCard.Shadow = shadow;
         _hoverCard.Translation = new Vector3(0, 0, 24);
@@ -808,48 +807,48 @@ public sealed partial class StorageMap : Grid
     /// </summary>
     List<BandItem> BuildContentsLayer(List<BandItem> parents, int budget)
     {
-        var original = parents
+        var branches = parents
             .Where(p => p.Node is { IsFolder: true })
             .Select(p => new ContentsBranch(p, p.Node!.Children
                 .Where(n => n.AllocatedBytes > 0 && (_showHidden || !Hidden(n)))
                 .OrderByDescending(n => n.AllocatedBytes).ToArray()))
             .Where(b => b.Nodes.Length > 0)
             .ToArray();
-        var hiddenCatches = _showHidden ? [] : parents
+        var hiddenParents = _showHidden ? [] : parents
             .Where(p => p.Node is { IsFolder: true } && p.Node.Children.Any(
                 n => Hidden(n) && n.AllocatedBytes > 0))
             .Take(budget)
             .ToArray();
-        var envelopeBudget = budget - hiddenCatches.Length;
+        var visibleBudget = budget - hiddenParents.Length;
         // First pass, biggest branches first: every included branch costs one row if it has a
         // single child or gets no named child, otherwise two (one named child plus a row for the
         // rest). With 5 rows and branches of 3, 1 and 4 children, the first two cost 2 and 1, the
         // third gets Take 0 and costs 1, leaving 1.
-        foreach (var branch in original.OrderByDescending(b => b.Nodes[0].AllocatedBytes))
+        foreach (var branch in branches.OrderByDescending(b => b.Nodes[0].AllocatedBytes))
         {
             // Stops exactly at zero; the two-row cost is only taken when at least 2 remain, so the
             // budget does not go below zero here.
-            if (envelopeBudget == 0) break;
+            if (visibleBudget == 0) break;
             branch.Included = true;
-            branch.Take = branch.Nodes.Length == 1 || envelopeBudget >= 2 ? 1 : 0;
-            envelopeBudget -= branch.Nodes.Length == 1 || branch.Take == 0 ? 1 : 2;
+            branch.Take = branch.Nodes.Length == 1 || visibleBudget >= 2 ? 1 : 0;
+            visibleBudget -= branch.Nodes.Length == 1 || branch.Take == 0 ? 1 : 2;
         }
 
         // Leftover rows go one at a time to whichever included branch has the largest next unnamed
         // child, as long as that branch would still have more than one node left over.
-        while (envelopeBudget > 0)
+        while (visibleBudget > 0)
         {
-            var improvement = original
+            var nextBranch = branches
                 .Where(b => b.Included && b.Nodes.Length - b.Take > 1)
                 .OrderByDescending(b => b.Nodes[b.Take].AllocatedBytes)
                 .FirstOrDefault();
-            if (improvement is null) break;
-            improvement.Take++;
-            envelopeBudget--;
+            if (nextBranch is null) break;
+            nextBranch.Take++;
+            visibleBudget--;
         }
 
         var next = new List<BandItem>();
-        foreach (var branch in original.Where(b => b.Included))
+        foreach (var branch in branches.Where(b => b.Included))
         {
             void Add(StorageNode node)
             {
@@ -887,7 +886,7 @@ public sealed partial class StorageMap : Grid
         }
 
         // Hidden rows are added last so they sit after the visible items of each parent.
-        foreach (var parent in hiddenCatches)
+        foreach (var parent in hiddenParents)
         {
             var hiddenBytes = _showHidden ? 0
                 : parent.Node!.Children.Where(Hidden).Sum(n => n.AllocatedBytes);
@@ -897,7 +896,7 @@ public sealed partial class StorageMap : Grid
                 Title = HiddenTitle,
                 Bytes = hiddenBytes,
                 Parent = parent,
-                Color = Windows.UI.Color.FromArgb(255, 136, 155, 170)
+                Color = ColorHelper.FromArgb(255, 136, 155, 170)
             };
             next.Add(item);
             parent.Children.Add(item);

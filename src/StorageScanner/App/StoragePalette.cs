@@ -79,9 +79,8 @@ internal sealed class StoragePalette
             // 36000 / 100 gives 0 to 359.99 degrees.
             uint hash = 2166136261u;
             var name = branch.Name.ToUpperInvariant();
-            for (var c = 0; c < name.Length; c++)
+            foreach (var character in name)
             {
-                var character = name[c];
                 hash ^= character;
                 hash *= 16777619;
             }
