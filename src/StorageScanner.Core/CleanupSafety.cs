@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace StorageScanner.Core;
 
 public sealed record CleanupEntry(StorageNode Node, long EstimatedBytes)

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Security.Principal;
 
 namespace StorageScanner.Core;
 

@@ -1,6 +1,5 @@
 using static StorageScanner.Core.NtfsCatalog;
 using System.ComponentModel;
-using System.IO.Pipes;
 
 namespace StorageScanner.Core;
 

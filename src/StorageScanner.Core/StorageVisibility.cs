@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace StorageScanner.Core;
 
 /// <summary>Hidden folders are an opt-in view choice.</summary>

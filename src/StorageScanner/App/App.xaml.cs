@@ -1,11 +1,7 @@
-using System;
-using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 using Microsoft.UI.Xaml;
-using StorageScanner.Licensing;
 
 namespace StorageScanner.App;
 

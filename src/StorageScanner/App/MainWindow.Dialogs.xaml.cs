@@ -1,13 +1,7 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using StorageScanner.Core;
 using StorageScanner.Licensing;
-using StorageScanner.Updates;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 

@@ -1,34 +1,5 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
 using StorageScanner.Core;
-using Microsoft.UI;
-using Microsoft.UI.Composition;
-using Microsoft.UI.Composition.SystemBackdrops;
-using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Foundation;
-using Windows.Graphics;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using Windows.Storage.Search;
-using Windows.System;
-using WinRT.Interop;
-using Windows.UI;
-using Windows.Graphics.Imaging;
-using Windows.Foundation.Metadata;
-using System.Text.Json;
-using Microsoft.Win32;
-using Windows.Foundation.Collections;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using Microsoft.Win32.SafeHandles;
 
 namespace StorageScanner.App;
 

@@ -1,8 +1,4 @@
-using Microsoft.UI;
-using Microsoft.UI.Composition;
 using Microsoft.UI.Input;
-using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
@@ -11,10 +7,8 @@ using Microsoft.UI.Xaml.Media;
 using StorageScanner.Core;
 using System.Diagnostics;
 using System.Numerics;
-using System.Runtime.InteropServices;
 using Windows.UI.Core;
 using VirtualKey = global::Windows.System.VirtualKey;
-using WinRT.Interop;
 
 namespace StorageScanner.App;
 

@@ -1,19 +1,9 @@
 using Microsoft.UI;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using StorageScanner.Core;
-using System.Runtime.InteropServices;
-using Windows.Graphics;
-using Microsoft.UI.Xaml.Input;
-using Windows.System;
-using Windows.System.UserProfile;
-using WinRT.Interop;
 
 namespace StorageScanner.App;
 

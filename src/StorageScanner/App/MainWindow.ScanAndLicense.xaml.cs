@@ -1,18 +1,9 @@
 using System.Buffers;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using Microsoft.UI;
-using Microsoft.UI.Input;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
 using StorageScanner.Core;
 using StorageScanner.Licensing;
-using StorageScanner.Updates;
-using Windows.Graphics;
 
 namespace StorageScanner.App;
 

@@ -1,33 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using Microsoft.UI;
-using Microsoft.UI.Input;
 using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using StorageScanner.Licensing;
 using StorageScanner.Core;
-using StorageScanner.Updates;
-using Windows.Graphics;
-using Windows.Storage;
-using Windows.System;
-using Windows.UI.Core;
-using Rectangle = Microsoft.UI.Xaml.Shapes.Rectangle;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
-using WinRT.Interop;
 using WinUIVisibility = Microsoft.UI.Xaml.Visibility;
 
 namespace StorageScanner.App

@@ -1,14 +1,8 @@
 using System.Numerics;
-using System.Runtime.InteropServices;
 using StorageScanner.Core;
-using StorageScanner.Licensing;
 using StorageScanner.Updates;
 using WinRT.Interop;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Foundation;
-using Windows.Storage;
 using Windows.System;
-using System.Runtime.CompilerServices;
 using Windows.UI.Core;
 using Windows.UI.ViewManagement;
 using Microsoft.UI;
@@ -21,9 +15,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Shapes;
 
 namespace StorageScanner.App;
 

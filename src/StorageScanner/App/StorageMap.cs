@@ -1,6 +1,4 @@
 using StorageScanner.Core;
-
-using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -11,8 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using System.Numerics;
-using System.Runtime.InteropServices;
-using System.Linq;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;

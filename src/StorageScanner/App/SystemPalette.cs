@@ -1,4 +1,3 @@
-using Microsoft.UI.Xaml;
 using Windows.UI;
 using Windows.UI.ViewManagement;
 

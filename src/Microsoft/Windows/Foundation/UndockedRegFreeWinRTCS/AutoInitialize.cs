@@ -1,4 +1,3 @@
-using System;
 using SystemExt = System;
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
